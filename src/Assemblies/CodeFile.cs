@@ -34,7 +34,7 @@ namespace Mivalix.Assemblies{
         /// </summary>
         public void Parse(AssemblyCache assemblyCache){
             ClearAllErrorLogs();
-            RemovePreviousAssemblies(assemblyCache, assembly);
+            RemovePreviousAssemblies(assemblyCache, this.assembly);
             var (namespaces, assembly, errors) = CodeParser.ParseAndGenerateClasses(script, code);
             this.assembly = assembly;
             this.errors = errors;

@@ -4,6 +4,13 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Mivalix.Assemblies;
 using Mivalix.Runtime;
+using Namespace = Mivalix.Assemblies.Namespace;
+using Class = Mivalix.Assemblies.Class;
+using Property = Mivalix.Assemblies.Property;
+using Event = Mivalix.Assemblies.Event;
+using EnumItem = Mivalix.Assemblies.EnumItem;
+using Using = Mivalix.Assemblies.Using;
+using AssemblyKind = Mivalix.Assemblies.AssemblyKind;
 
 namespace Mivalix.CodeEditor
 {

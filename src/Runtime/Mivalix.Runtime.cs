@@ -25,15 +25,15 @@ namespace Mivalix.Runtime {
             // A missing or non-integer "kind" gives null and falls to the default, which builds a
             // plain Assembly instead of failing.
             switch ((int?)jo["kind"]) {
-                case (int)Assembly.Type.Using: item = new Using(); break;
-                case (int)Assembly.Type.Namespace: item = new Namespace(); break;
-                case (int)Assembly.Type.Class: item = new Class(); break;
-                case (int)Assembly.Type.Method: item = new Method(); break;
-                case (int)Assembly.Type.Event: item = new Event(); break;
-                case (int)Assembly.Type.Property: item = new Property(); break;
-                case (int)Assembly.Type.Enum: item = new Enum(); break;
-                case (int)Assembly.Type.Library: item = new Library(); break;
-                case (int)Assembly.Type.EnumItem: item = new EnumItem(); break;
+                case (int)AssemblyKind.Using: item = new Using(); break;
+                case (int)AssemblyKind.Namespace: item = new Namespace(); break;
+                case (int)AssemblyKind.Class: item = new Class(); break;
+                case (int)AssemblyKind.Method: item = new Method(); break;
+                case (int)AssemblyKind.Event: item = new Event(); break;
+                case (int)AssemblyKind.Property: item = new Property(); break;
+                case (int)AssemblyKind.Enum: item = new Enum(); break;
+                case (int)AssemblyKind.Library: item = new Library(); break;
+                case (int)AssemblyKind.EnumItem: item = new EnumItem(); break;
 
                 default: item = new Assembly(); break;
             }
@@ -65,24 +65,24 @@ namespace Mivalix.Runtime {
             // Dispatch uses the "type" field; an absent or unknown value yields a plain Att with
             // the JSON still populated onto it.
             switch ((int?)jo["type"]) {
-                case (int)CodeValueType.Null: item = new Null(); break;
-                case (int)CodeValueType.Int: item = new Int(); break;
-                case (int)CodeValueType.Float: item = new Float(); break;
-                case (int)CodeValueType.String: item = new String(); break;
-                case (int)CodeValueType.Bool: item = new Bool(); break;
-                case (int)CodeValueType.Vector3: item = new Vec3(); break;
-                case (int)CodeValueType.Quaternion: item = new Qua(); break;
-                case (int)CodeValueType.Color: item = new Col(); break;
-                case (int)CodeValueType.List: item = new Lst(); break;
-                case (int)CodeValueType.Dictionary: item = new Dict(); break;
-                case (int)CodeValueType.Object_Context: item = new Context(); break;
-                case (int)CodeValueType.Object_Property: item = new Prop(); break;
-                case (int)CodeValueType.Object_Class: item = new Cls(); break;
-                case (int)CodeValueType.Object_Method: item = new Mthd(); break;
-                case (int)CodeValueType.Object_Event: item = new Evnt(); break;
-                case (int)CodeValueType.Object_Enum: item = new Enm(); break;
-                case (int)CodeValueType.Object_Library: item = new Lib(); break;
-                case (int)CodeValueType.Object_Array: item = new AttArray(); break;
+                case (int)AttType.Null: item = new Null(); break;
+                case (int)AttType.Int: item = new Int(); break;
+                case (int)AttType.Float: item = new Float(); break;
+                case (int)AttType.String: item = new String(); break;
+                case (int)AttType.Bool: item = new Bool(); break;
+                case (int)AttType.Vector3: item = new Vec3(); break;
+                case (int)AttType.Quaternion: item = new Qua(); break;
+                case (int)AttType.Color: item = new Col(); break;
+                case (int)AttType.List: item = new Lst(); break;
+                case (int)AttType.Dictionary: item = new Dict(); break;
+                case (int)AttType.Context: item = new Context(); break;
+                case (int)AttType.Property: item = new Prop(); break;
+                case (int)AttType.Class: item = new Cls(); break;
+                case (int)AttType.Method: item = new Mthd(); break;
+                case (int)AttType.Event: item = new Evnt(); break;
+                case (int)AttType.Enum: item = new Enm(); break;
+                case (int)AttType.Library: item = new Lib(); break;
+                case (int)AttType.Array: item = new AttArray(); break;
                 default: item = new Att(); break;
             }
             // The JObject is read again through its own reader because Load has already consumed

@@ -1488,7 +1488,7 @@ namespace Mivalix.Runtime
         {
             UnityEngine.Debug.Log(message);
             var colAndRow = script.code.GetColumnAndRow(startPos);
-            int col = colAndRow.col, row = colAndRow.row;
+            int col = colAndRow.column, row = colAndRow.row;
             var stackInfo = new StackInfo(script, message, row, col, startPos, endPos, null);
             errors.Add(stackInfo);
             if(!silent)
@@ -1504,7 +1504,7 @@ namespace Mivalix.Runtime
         private void LogParseWarning(bool silent, Script script, string message, int startPos, int endPos)
         {
             var colAndRow = script.code.GetColumnAndRow(startPos);
-            int col = colAndRow.col, row = colAndRow.row;
+            int col = colAndRow.column, row = colAndRow.row;
             var stackInfo = new StackInfo(script, message, row, col, startPos, endPos, null);
             if(!silent)
             {

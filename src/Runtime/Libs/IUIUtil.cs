@@ -1,6 +1,5 @@
 using Mivalix.RuntimeData;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace Mivalix.Runtime.Libs
 {
