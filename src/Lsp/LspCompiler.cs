@@ -312,7 +312,7 @@ namespace Mivalix.Lsp
             internal List<Script> Scripts;
         }
 
-        private static void LoadFrameworkScripts(JArray items, string storePath, List<Script> frameworkScripts)
+        internal static void LoadFrameworkScripts(JArray items, string storePath, List<Script> frameworkScripts)
         {
             foreach (JToken it in items)
             {

@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using Newtonsoft.Json;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 namespace Mivalix.Lsp
 {

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using Mivalix.Assemblies;
 using Mivalix.Runtime;
 using Enum = Mivalix.Assemblies.Enum;
+using AssemblyKind = Mivalix.Assemblies.AssemblyKind;
+using Property = Mivalix.Assemblies.Property;
+using Class = Mivalix.Assemblies.Class;
 
 namespace Mivalix.Lsp
 {
@@ -193,7 +196,7 @@ namespace Mivalix.Lsp
                 }
             }
 
-            LocalVar[] locals = LspLocalVarParser.Parse(code, begin, end, pars);
+            List<LocalVar> locals = LspLocalVarParser.Parse(code, begin, end, pars);
             return LspLocalVarParser.FindLocalAt(locals, offset, word);
         }
 

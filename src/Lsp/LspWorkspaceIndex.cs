@@ -5,6 +5,7 @@ namespace Mivalix.Lsp
     using Mivalix.Assemblies;
     using Mivalix.CodeEditor;
     using Mivalix.Runtime;
+    using Namespace = Mivalix.Assemblies.Namespace;
 
     /// <summary>
     /// Caches the parse result of each workspace file by URI, reusing an entry while its document

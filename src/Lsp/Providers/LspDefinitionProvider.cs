@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Mivalix.Assemblies;
 using Newtonsoft.Json.Linq;
+using Enum = Mivalix.Assemblies.Enum;
 
 namespace Mivalix.Lsp.Providers
 {

@@ -1,6 +1,7 @@
 using System;
 using Mivalix.Assemblies;
 using Newtonsoft.Json.Linq;
+using Enum = Mivalix.Assemblies.Enum;
 
 namespace Mivalix.Lsp.Providers
 {

@@ -4,6 +4,8 @@ using System.Reflection;
 using Mivalix.Assemblies;
 using Mivalix.Runtime;
 using Newtonsoft.Json.Linq;
+using AssemblyKind = Mivalix.Assemblies.AssemblyKind;
+using Property = Mivalix.Assemblies.Property;
 
 namespace Mivalix.Lsp.Providers
 {

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using Mivalix.Assemblies;
 using Mivalix.Runtime;
 using Newtonsoft.Json.Linq;
+using AssemblyKind = Mivalix.Assemblies.AssemblyKind;
+using Event = Mivalix.Assemblies.Event;
+using String = System.String;
 
 namespace Mivalix.Lsp.Providers
 {

@@ -5,6 +5,9 @@ using System.Text;
 using Mivalix.Assemblies;
 using Newtonsoft.Json.Linq;
 using Mivalix.Runtime;
+using AssemblyKind = Mivalix.Assemblies.AssemblyKind;
+using Event = Mivalix.Assemblies.Event;
+using Property = Mivalix.Assemblies.Property;
 
 namespace Mivalix.Lsp.Providers
 {

@@ -4,6 +4,9 @@ using Mivalix.CodeEditor;
 using Mivalix.Assemblies;
 using Mivalix.Runtime;
 using Newtonsoft.Json.Linq;
+using AssemblyKind = Mivalix.Assemblies.AssemblyKind;
+using Property = Mivalix.Assemblies.Property;
+using Event = Mivalix.Assemblies.Event;
 
 namespace Mivalix.Lsp.Providers
 {
@@ -107,7 +110,7 @@ namespace Mivalix.Lsp.Providers
         /// and <see cref="AssemblyItem.end"/> char offsets. Falls back to the
         /// item's home offset when no start is recorded.
         /// </summary>
-        private static JObject ItemRange(AssemblyItem item, LineIndex lineIndex)
+        internal static JObject ItemRange(AssemblyItem item, LineIndex lineIndex)
         {
             // Offsets below 0 mean "not recorded". With no start, the range is a single character
             // at home. With no offset at all, the item is skipped.
@@ -121,7 +124,7 @@ namespace Mivalix.Lsp.Providers
             return LspProtocol.Range(sl, sc, el, ec);
         }
 
-        private static int MapKind(AssemblyKind kind)
+        internal static int MapKind(AssemblyKind kind)
         {
             switch (kind)
             {

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using Mivalix.Assemblies;
 using Mivalix.Runtime;
 using Newtonsoft.Json.Linq;
+using AssemblyKind = Mivalix.Assemblies.AssemblyKind;
+using Class = Mivalix.Assemblies.Class;
+using Property = Mivalix.Assemblies.Property;
 
 namespace Mivalix.Lsp.Providers
 {
