@@ -6,6 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 
@@ -17,6 +18,9 @@ namespace UnityEngine
 
         /// <summary>Nothing is unloaded between scenes here, so every object already survives.</summary>
         public static void DontDestroyOnLoad(Object target) { }
+
+        /// <summary>The first live component of the type, or null.</summary>
+        public static T FindObjectOfType<T>() where T : Object => EngineLoop.Find<T>();
     }
 
     public class GameObject : Object
@@ -56,27 +60,54 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             Coroutine co = new Coroutine(routine);
-            if (EngineLoop.Step(co)) EngineLoop.coroutines.Add(co);
+            EngineLoop.Start(co);
             return co;
         }
     }
 
     /// <summary>
     /// The engine's frame loop: every frame calls Update on the live components and resumes the
-    /// coroutines; Quit sends OnApplicationQuit, then OnDestroy. Driven from one thread, the main
-    /// thread, by the player or a test.
+    /// coroutines; Quit sends OnApplicationQuit, then OnDestroy. Driven from the main thread by
+    /// the player or a test; one frame at a time (a lock keeps a second driver out).
     /// </summary>
     public static class EngineLoop
     {
         private static readonly List<Component> components = new List<Component>();
-        internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
+        private static readonly List<Coroutine> coroutines = new List<Coroutine>();
+        private static readonly object frame = new object();
         private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+
+        /// <summary>Runs the [RuntimeInitializeOnLoadMethod]s of the assembly: BeforeSceneLoad first.</summary>
+        public static void RunInitializeOnLoadMethods(Assembly assembly)
+        {
+            var methods = assembly.GetTypes()
+                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                .Select(m => (method: m, attribute: m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()))
+                .Where(m => m.attribute != null)
+                .OrderBy(m => m.attribute.loadType == RuntimeInitializeLoadType.BeforeSceneLoad ? 0 : 1);
+            lock (frame)
+                foreach (var m in methods) m.method.Invoke(null, null);
+        }
 
         internal static void Add(Component component)
         {
-            components.Add(component);
-            Send(component, "Awake");
-            Send(component, "OnEnable");
+            lock (frame)
+            {
+                components.Add(component);
+                Send(component, "Awake");
+                Send(component, "OnEnable");
+            }
+        }
+
+        internal static T Find<T>() where T : Object
+        {
+            lock (frame) return components.OfType<T>().FirstOrDefault();
+        }
+
+        internal static void Start(Coroutine co)
+        {
+            lock (frame)
+                if (Step(co)) coroutines.Add(co);
         }
 
         private static void Send(Component component, string message)
@@ -89,14 +120,17 @@ namespace UnityEngine
 
         public static void RunFrame()
         {
-            foreach (Component c in components.ToArray())
-                if (!(c is Behaviour b) || b.enabled) Send(c, "Update");
-            foreach (Coroutine co in coroutines.ToArray())
-                if (!Step(co)) coroutines.Remove(co);
+            lock (frame)
+            {
+                foreach (Component c in components.ToArray())
+                    if (!(c is Behaviour b) || b.enabled) Send(c, "Update");
+                foreach (Coroutine co in coroutines.ToArray())
+                    if (!Step(co)) coroutines.Remove(co);
+            }
         }
 
         /// <summary>Resumes the coroutine once; an exception ends it and is logged, as the engine does.</summary>
-        internal static bool Step(Coroutine co)
+        private static bool Step(Coroutine co)
         {
             try { return co.routine.MoveNext(); }
             catch (Exception e) { Debug.LogException(e); return false; }
@@ -115,10 +149,13 @@ namespace UnityEngine
 
         public static void Quit()
         {
-            foreach (Component c in components.ToArray()) Send(c, "OnApplicationQuit");
-            foreach (Component c in components.ToArray()) Send(c, "OnDestroy");
-            components.Clear();
-            coroutines.Clear();
+            lock (frame)
+            {
+                foreach (Component c in components.ToArray()) Send(c, "OnApplicationQuit");
+                foreach (Component c in components.ToArray()) Send(c, "OnDestroy");
+                components.Clear();
+                coroutines.Clear();
+            }
         }
     }
 

@@ -8,7 +8,8 @@ namespace Mivalix.Tests
     /// <summary>
     /// A project on disk for the tests: folder "Scripts" holding scripts "Player" and "Enemy", an
     /// extracted framework bundle "Core" with one class, and a bundle "Extras" that was never
-    /// extracted. The data folder (store, projects) and the mirror live under one temp folder.
+    /// extracted. The project and the store sit in the data folder given (a temp one when none
+    /// is), the mirror in a temp folder.
     /// </summary>
     public sealed class TestProject : IDisposable
     {
@@ -19,14 +20,15 @@ namespace Mivalix.Tests
         public const string CoreCode =
             "namespace Game\n{\n    class Vec\n    {\n        float x;\n    }\n}\n";
 
-        public readonly string Root, DataPath, StorePath, ProjectPath, MirrorRoot, CoreFile;
+        public readonly string Root, DataPath, StorePath, ProjectId, ProjectPath, MirrorRoot, CoreFile;
 
-        public TestProject()
+        public TestProject(string dataPath = null)
         {
             Root = Path.Combine(Path.GetTempPath(), "us-test-" + Guid.NewGuid().ToString("N"));
-            DataPath = Path.Combine(Root, "data");
+            DataPath = dataPath ?? Path.Combine(Root, "data");
             StorePath = Path.Combine(DataPath, "store");
-            ProjectPath = Path.Combine(DataPath, "projects", "user1", "proj1");
+            ProjectId = "proj-" + Guid.NewGuid().ToString("N");
+            ProjectPath = Path.Combine(DataPath, "projects", "user1", ProjectId);
             MirrorRoot = Path.Combine(Root, "mirror");
             Directory.CreateDirectory(ProjectPath);
 
@@ -69,7 +71,8 @@ namespace Mivalix.Tests
 
         public void Dispose()
         {
-            try { Directory.Delete(Root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+            foreach (string dir in new[] { Root, ProjectPath })
+                try { Directory.Delete(dir, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         }
     }
 }
