@@ -27,6 +27,9 @@ namespace Mivalix.Tests
             main = new Thread(() =>
             {
                 Player.Program.Boot();
+                // What LspBootstrap sets for -startLsp, the README's start: a compile runs within
+                // one frame, so none is left running between tests.
+                Mivalix.Runtime.RuntimeCompiler.skipYieldPerScript = true;
                 booted.Set();
                 EngineLoop.Run(quit.Token);
                 EngineLoop.Quit();
