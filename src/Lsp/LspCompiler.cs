@@ -312,6 +312,21 @@ namespace Mivalix.Lsp
             internal List<Script> Scripts;
         }
 
+        /// <summary>
+        /// Where a framework bundle's content is extracted; null for a bundle id shorter than three
+        /// characters.
+        /// </summary>
+        internal static string ExtractedFolder(JObject assetData, string storePath)
+        {
+            string bundleId = assetData["bundleID"]?.ToString();
+            long version = assetData["version"]?.Value<long?>() ?? 0;
+            if (string.IsNullOrEmpty(bundleId) || bundleId.Length < 3) return null;
+            // The first three characters of the bundle id name the store subfolder, so ids
+            // shorter than three are skipped.
+            string bundleIdHash = bundleId.Substring(0, 3);
+            return Path.Combine(storePath ?? string.Empty, bundleIdHash, $"{bundleId}_{version}_Content");
+        }
+
         internal static void LoadFrameworkScripts(JArray items, string storePath, List<Script> frameworkScripts)
         {
             foreach (JToken it in items)
@@ -320,13 +335,8 @@ namespace Mivalix.Lsp
                 if (assetData == null) continue;
                 int itemType = assetData["itemType"]?.Value<int?>() ?? -1;
                 if (itemType != FrameworkItemType) continue;
-                string bundleId = assetData["bundleID"]?.ToString();
-                long version = assetData["version"]?.Value<long?>() ?? 0;
-                if (string.IsNullOrEmpty(bundleId) || bundleId.Length < 3) continue;
-                // The first three characters of the bundle id name the store subfolder, so ids
-                // shorter than three are skipped.
-                string bundleIdHash = bundleId.Substring(0, 3);
-                string extractedFolder = Path.Combine(storePath ?? string.Empty, bundleIdHash, $"{bundleId}_{version}_Content");
+                string extractedFolder = ExtractedFolder(assetData, storePath);
+                if (extractedFolder == null) continue;
                 // Missing bundle folders are skipped silently; their scripts are simply absent
                 // from the compile.
                 if (!Directory.Exists(extractedFolder)) continue;

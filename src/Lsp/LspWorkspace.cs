@@ -123,12 +123,11 @@ namespace Mivalix.Lsp
             foreach (JObject item in items.Values)
             {
                 if (ItemType(item) != (int)UniAssetType.UniBundle) continue;
-                string bundleId = item["assetData"]?["bundleID"]?.ToString();
-                long version = item["assetData"]?["version"]?.Value<long?>() ?? 0;
-                if (string.IsNullOrEmpty(bundleId) || bundleId.Length < 3) continue;
-                string folder = Path.Combine(storePath ?? string.Empty, bundleId.Substring(0, 3), $"{bundleId}_{version}_Content");
+                JObject assetData = (JObject)item["assetData"];
+                string folder = LspCompiler.ExtractedFolder(assetData, storePath);
+                if (folder == null) continue;
                 if (Directory.Exists(folder)) staged.BundleFolderPaths.Add(folder);
-                else staged.MissingFrameworkBundles.Add($"{item["assetData"]?["name"]} (id {bundleId}, version {version})");
+                else staged.MissingFrameworkBundles.Add($"{assetData["name"]} (id {assetData["bundleID"]}, version {assetData["version"]?.Value<long?>() ?? 0})");
             }
             return staged;
         }
