@@ -175,9 +175,11 @@ namespace Mivalix{
 		/// Returns false both when LoadImage rejects the data and when it throws.
 		/// </summary>
 		public static bool IsValidImage(this byte[] data){
+			UnityEngine.Texture2D texture = new UnityEngine.Texture2D(2, 2);
 			try{
-				return new UnityEngine.Texture2D(2, 2).LoadImage(data);
+				return texture.LoadImage(data);
 			}catch{}
+			finally{ UnityEngine.Object.Destroy(texture); }
 		    return false;
 		}
 	}

@@ -99,12 +99,11 @@ namespace Mivalix.Runtime
                 key = default;
                 key.name = name;
 
-                // Null and empty both give paramCount 0, so FindMethod(name) and FindMethod(name,
-                // new UniData[0]) share one cache entry even though they resolve differently
-                // below.
+                // FindMethod(name) and FindMethod(name, new UniData[0]) resolve differently
+                // below, so null takes a count no real call has and the two never share an entry.
                 if (parameters == null || parameters.Length == 0)
                 {
-                    key.paramCount = 0;
+                    key.paramCount = parameters == null ? byte.MaxValue : (byte)0;
                     return true;
                 }
 

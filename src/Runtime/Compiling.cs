@@ -651,11 +651,11 @@ namespace Mivalix.Runtime
         public void SetMethodSubContext(Method method)
         {
             this.method = method;
-            if (this.opList != null)
+            if (this.ops != null)
             {
-                for (int i = 0; i < this.opList.Count; ++i)
+                for (int i = 0; i < this.ops.Length; ++i)
                 {
-                    Op o = this.opList[i];
+                    Op o = this.ops[i];
                     if (o.atts != null)
                     {
                         o.atts.ForEach((Att att) =>

@@ -253,10 +253,10 @@ namespace Mivalix.Runtime
                     // that operand is absent, or when the operand is present and its type equals
                     // the row's.
                     if ((obj.pre == AttType.Object) ||
-                        ((obj.pre == AttType.None && pre == null) || (pre != null && obj.pre == preType)))
+                        ((obj.pre == AttType.None && pre == null) || (pre != null && preType != AttType.None && obj.pre == preType)))
                     {
                         // pro operand is found
-                        if ((obj.pro == AttType.Object) || (obj.pro == AttType.None && pro == null) || (pro != null && obj.pro == proType))
+                        if ((obj.pro == AttType.Object) || (obj.pro == AttType.None && pro == null) || (pro != null && proType != AttType.None && obj.pro == proType))
                         { return true; }
                     }
                 }
@@ -336,10 +336,17 @@ namespace Mivalix.Runtime
                 }
                 else if (pro.type == AttType.Property)
                 {
-                    // Unlike the left side, this branch does not check the property's return kind
-                    // for Enum. It maps only the return name.
-                    var propReturnType = (pro as Prop).assembly?.returnAssembly?.name;
-                    proType = propReturnType != null ? GetAttTypeFromAssemblyName(propReturnType) : pro.type;
+                    // As on the left side, an enum-valued property is typed as Enum, then folded
+                    // into Int below.
+                    if ((pro as Prop).assembly?.returnAssembly?.kind == AssemblyKind.Enum)
+                    {
+                        proType = AttType.Enum;
+                    }
+                    else
+                    {
+                        var propReturnType = (pro as Prop).assembly?.returnAssembly?.name;
+                        proType = propReturnType != null ? GetAttTypeFromAssemblyName(propReturnType) : pro.type;
+                    }
                 }
                 else
                 { 

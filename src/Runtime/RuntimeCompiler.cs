@@ -376,7 +376,7 @@ namespace Mivalix.Runtime
                 }
 
                 // Progress is index / scriptCount. For example, the 3rd of 4 scripts reports 0.75.
-                CompileProgressEvent?.Invoke((float)index / scriptCount, script.projectItem.assetData.name);
+                CompileProgressEvent?.Invoke((float)index / scriptCount, script.projectItem?.assetData.name);
                 index++;
 
                 // Unless yielding per script is skipped, give the frame back
@@ -1343,6 +1343,13 @@ namespace Mivalix.Runtime
                         }
                         while (match.Success);
 
+                        // The text ran out before the closing quote.
+                        if (!match.Success)
+                        {
+                            LogParseError(silent, script, string.Format(Errors.expectedGroupClose, '"'), code.Length-1, code.Length-1);
+                            return false;
+                        }
+
                         // Removes the scope just added for the opening quote and replaces it with
                         // a container scope whose single section holds the raw text between the
                         // quotes.
@@ -1463,8 +1470,17 @@ namespace Mivalix.Runtime
 
             // Running out of tokens inside a group means it was never closed. The error is placed
             // at the end of the text, and the expected closing character comes from the character
-            // before the scope start.
-            if (parentScope.parentScope != null)
+            // before the scope start; an equation or case, which opens with no bracket, is
+            // reported as in the closing-bracket branch above.
+            if (groupType == GroupType.Equation)
+            {
+                LogParseError(silent, script, Errors.nonClosedEquation, parentScope.start + 1, parentScope.start + 1);
+            }
+            else if (groupType == GroupType.Colon)
+            {
+                LogParseError(silent, script, Errors.nonClosedCase, parentScope.start + 1, parentScope.start + 1);
+            }
+            else if (parentScope.parentScope != null)
             {
                 var index = Array.FindIndex(groupsOpen, chr => chr == code[parentScope.start - 1]);
 
@@ -1918,8 +1934,12 @@ namespace Mivalix.Runtime
                     name = name.Substring(1);
                 }
 
-                // Index 2 is read here without a length check. A field written as "type name" with
-                // no ';' has only two scopes.
+                // A field written as "type name" with no ';' has only two scopes.
+                if (section.scopes.Count < 3)
+                {
+                    LogParseError(silent, script, Errors.semicolonExpected, section.scopes[1].end, section.scopes[1].end);
+                    return false;
+                }
                 if (section.scopes[2].groupType == GroupType.Equation)
                 {
                     var newAtt = GenerateStaticExecutionCode(script, type, section.scopes[2], silent);
@@ -2105,7 +2125,7 @@ namespace Mivalix.Runtime
 
                     property.type = type;
                     property.name = name;
-                    property.index = section.scopes[0].start;
+                    property.index = section.scopes[i].start;
                     // Parameter slots belong to the class (the parent of the method or event) and
                     // share propertyOrder with fields.
                     property.addr = new Addr(false, parentAssembly.parent.addr.c, propertyOrder, script, section.scopes[i + 1].start, section.scopes[i + 1].end, property.kind);
@@ -2826,10 +2846,10 @@ namespace Mivalix.Runtime
                 property.returnAssembly = returnAssembly;
 
                 var define = context.AddOperation(Operand.Define);
-                // Sets the address of the shared type assembly to this source span. The same
-                // Assembly object is used by every reference to the type.
-                returnAssembly.addr = new Addr(false, returnAssembly.addr.c, returnAssembly.addr.o, script, section.scopes[0].start, section.scopes[0].end, returnAssembly.kind);
-                define.AddAttribute<Cls>(returnAssembly, 0, returnAssembly.addr);
+                // The type's address at this source span; the shared type assembly, used by every
+                // reference to the type, keeps its own.
+                var typeAddr = new Addr(false, returnAssembly.addr.c, returnAssembly.addr.o, script, section.scopes[0].start, section.scopes[0].end, returnAssembly.kind);
+                define.AddAttribute<Cls>(returnAssembly, 0, typeAddr);
                 var addr = new Addr(false, property.addr.c, property.addr.o, script, section.scopes[1].start, section.scopes[1].end, property.kind);
                 define.AddAttribute<Prop>(property, section.scopes[1].start, addr).value = new UniData(name);
 
@@ -3142,7 +3162,7 @@ namespace Mivalix.Runtime
                                     {
                                         if (i + 1 > section.scopes.Count - 1 || section.scopes[i + 1].groupType != GroupType.None || section.scopes[i + 1].code == ";")
                                         {
-                                            LogParseError(silent, script, "New keyword requires a class type", section.scopes[i + 1].start, section.scopes[i + 1].end);
+                                            LogParseError(silent, script, "New keyword requires a class type", scp.end, scp.end);
                                             return false;
                                         }
 
@@ -3157,7 +3177,7 @@ namespace Mivalix.Runtime
                                         }
                                         if (i + 2 > section.scopes.Count - 1 || section.scopes[i + 2].groupType != GroupType.Parenthesis)
                                         {
-                                            LogParseError(silent, script, "( expected", section.scopes[i + 2].start, section.scopes[i + 2].end);
+                                            LogParseError(silent, script, "( expected", section.scopes[i + 1].end, section.scopes[i + 1].end);
                                             return false;
                                         }
 

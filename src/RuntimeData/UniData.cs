@@ -588,16 +588,17 @@ namespace Mivalix.RuntimeData
         public override readonly int GetHashCode()
         {
             var h = new HashCode();
-            h.Add((int)type);
+            // Values EqualsCore calls equal across types hash alike: every null-like value, and
+            // an Int with the Float of the same number (2 and 2.0).
+            if (IsNull || (type == AttType.Instance && a == null)) return h.ToHashCode();
+            h.Add(type == AttType.Int ? (int)AttType.Float : (int)type);
 
             switch (type)
             {
                 case AttType.Int:
-                    h.Add(i);
+                    h.Add((float)i);
                     break;
                 case AttType.Float:
-                    // An Int and a Float that compare equal (2 and 2.0) hash differently because
-                    // the type is part of the hash.
                     h.Add(f);
                     break;
                 case AttType.Bool:
@@ -619,10 +620,8 @@ namespace Mivalix.RuntimeData
                     h.Add(f3);
                     break;
                 case AttType.Instance:
-                    // Hashes a and s while equality compares only a, so two equal Instance values
-                    // with different s hash differently.
+                    // Equality compares only a, so s is left out.
                     h.Add(a);
-                    h.Add(s);
                     break;
                 case AttType.List:
                     h.Add(list);
@@ -669,6 +668,10 @@ namespace Mivalix.RuntimeData
             {
                 return a.a == null;
             }
+            if (bType == AttType.Instance && (aType == AttType.Null || aType == AttType.None))
+            {
+                return b.a == null;
+            }
 
             var an = aType == AttType.Null || aType == AttType.None;
             var bn = bType == AttType.Null || bType == AttType.None;
@@ -694,9 +697,9 @@ namespace Mivalix.RuntimeData
 
             if (aType == AttType.Asset && bType == AttType.Asset)
             {
-                // Assets compare by reference id, not by object identity; both values must hold a
-                // UniAsset or Get returns null and this throws.
-                return a.Get<UniAsset>().GetReferenceId() == b.Get<UniAsset>().GetReferenceId();
+                // Assets compare by reference id, not by object identity; a value with no UniAsset
+                // has no id, so two such values are equal.
+                return a.Get<UniAsset>()?.GetReferenceId() == b.Get<UniAsset>()?.GetReferenceId();
             }
 
             if (aType != bType) return false;
@@ -709,8 +712,8 @@ namespace Mivalix.RuntimeData
 
                 AttType.Vector3     => a.v3 == b.v3,
                 AttType.Quaternion   or AttType.Color => a.f0 == b.f0 && a.f1 == b.f1 && a.f2 == b.f2 && a.f3 == b.f3,
-                AttType.List        => a.list.Equals(b.list),
-                AttType.Dictionary  => a.dict.Equals(b.dict),
+                AttType.List        => object.Equals(a.list, b.list),
+                AttType.Dictionary  => object.Equals(a.dict, b.dict),
 
                 _ => false,
             };

@@ -19,6 +19,9 @@ namespace UnityEngine
         /// <summary>Nothing is unloaded between scenes here, so every object already survives.</summary>
         public static void DontDestroyOnLoad(Object target) { }
 
+        /// <summary>Nothing native stands behind an object here, so there is nothing to free.</summary>
+        public static void Destroy(Object target) { }
+
         /// <summary>The first live component of the type, or null.</summary>
         public static T FindObjectOfType<T>() where T : Object => EngineLoop.Find<T>();
     }

@@ -20,7 +20,7 @@ namespace Mivalix.Tests
 {
     public class CompilerTests
     {
-        private const string Clean =
+        internal const string Clean =
             "namespace Game\n{\n    class Player\n    {\n        int hp = 10;\n        void Hit(int d)\n        {\n            hp = hp - d;\n        }\n    }\n    enum Kind { A, B }\n}\n";
 
         [Fact]
