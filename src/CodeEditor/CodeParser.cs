@@ -193,9 +193,9 @@ namespace Mivalix.CodeEditor
                     int start = match.Index;
                     int end = match.Index + match.Length;
                     newCode.Append(code.Substring(previousEnd, start - previousEnd));
-                    // Each comment is replaced by the same number of spaces, so every later index,
-                    // row and column still points at the same place in the original text.
-                    newCode.Append("".PadLeft(end - start, ' '));
+                    // Each comment is replaced by spaces, its line breaks kept, so every later
+                    // index, row and column still points at the same place in the original text.
+                    newCode.Append(Regex.Replace(match.Value, @"[^\n]", " "));
 
                     previousEnd = end;
                 }
@@ -1057,7 +1057,7 @@ namespace Mivalix.CodeEditor
 
                         // The position points at the name, which starts one space after the type
                         // within the full code.
-                        Parameter parameter = new Parameter(parameterSplit[0], paramName, line.start + item.Groups["param"].Index + parameterSplit[0].Length + 1, item.Groups["param"].Index + item.Groups["param"].Length);
+                        Parameter parameter = new Parameter(parameterSplit[0], paramName, line.start + item.Groups["param"].Index + parameterSplit[0].Length + 1, line.start + item.Groups["param"].Index + item.Groups["param"].Length);
                         methodParameters.Add(parameter);
                     }
                 }
@@ -1200,7 +1200,7 @@ namespace Mivalix.CodeEditor
                             continue;
                         }
 
-                        Parameter parameter = new Parameter(parameterSplit[0], paramName, line.start + item.Groups["param"].Index + parameterSplit[0].Length + 1, item.Groups["param"].Index + item.Groups["param"].Length);
+                        Parameter parameter = new Parameter(parameterSplit[0], paramName, line.start + item.Groups["param"].Index + parameterSplit[0].Length + 1, line.start + item.Groups["param"].Index + item.Groups["param"].Length);
                         eventParameters.Add(parameter);
                     }
                 }

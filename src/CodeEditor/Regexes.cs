@@ -11,10 +11,10 @@ namespace Mivalix.CodeEditor
         /// </summary>
         public static readonly Regex regexMethod = new(@"\b(?:(?<protection>private|public|protected)\b\s+)?\b(?:(?<instance>static)\b\s+)?(?<type>\w+(?:<[^>]+>)?)\s+(?<name>[0-9@#$]\w*|\w+)\s*\(|(?<param>\w+\s+\w+)(?=[,)])", RegexOptions.Compiled);
         /// <summary>
-        /// Anchored on the whole line. The expression allows up to two levels of nested
-        /// parentheses.
+        /// Anchored on the whole line. The expression mixes plain text with groups of up to two
+        /// levels of nested parentheses.
         /// </summary>
-        public static readonly Regex regexCommands = new(@"^(?<command>for|if|do|while|switch|foreach|else\s+if|else)\s*\((?<expression>[^()]+|(?:\((?:[^()]+|\([^()]*\))*\))*)\)$", RegexOptions.Compiled);
+        public static readonly Regex regexCommands = new(@"^(?<command>for|if|do|while|switch|foreach|else\s+if|else)\s*\((?<expression>(?:[^()]+|\((?:[^()]+|\([^()]*\))*\))*)\)$", RegexOptions.Compiled);
         public static readonly Regex regexEvent = new(@"(?<protection>private|public|protected)\b|(?<instance>static)\b|(?<type>event)\s+(?=\w)|(?<name>\w+)\s*\(|(?<param>\w+(?:<[^>]+>)?\s+\w+)(?=[,)])", RegexOptions.Compiled);
         public static readonly Regex regexParentheses = new(@"\b[\w<>\[\],]+\s+[a-zA-Z0-9@#$_]\w*\s*\(\s*([\w<>\[\],\s]*)\s*\)\s*\{?", RegexOptions.Compiled);
         public static readonly Regex regexComments = new(@"\/\/[^\n]*|\/\*[^*]*\*+(?:[^/*][^*]*\*+)*\/", RegexOptions.Compiled);
@@ -23,7 +23,7 @@ namespace Mivalix.CodeEditor
         public static readonly Regex regexEnum = new(@"\b(?<item>[\p{L}\p{N}_]+)\b(?=[,]|$)", RegexOptions.Compiled);
         public static readonly Regex firstNonBlank = new Regex(@"\S", RegexOptions.Compiled);
         public static readonly Regex lastNonBlank = new Regex(@"\s*$", RegexOptions.Compiled);
-        public static readonly Regex regexMethodIllegal = new(@"[^a-zA-Z0-9\s,_[]<>]", RegexOptions.Compiled);
+        public static readonly Regex regexMethodIllegal = new(@"[^a-zA-Z0-9\s,_\[\]<>()@#$]", RegexOptions.Compiled);
         public static readonly Regex regexKeyword = new(@"[^\s""']+|""[^""]*""|'[^']*'", RegexOptions.Compiled);
         public static readonly Regex regexLegal = new(@"[^a-zA-Z0-9_\n]", RegexOptions.Compiled);
         public static readonly Regex regexLegalWithDot = new(@"[^a-zA-Z0-9_.]", RegexOptions.Compiled);

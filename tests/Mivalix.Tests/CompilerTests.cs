@@ -36,6 +36,8 @@ namespace Mivalix.Tests
             Assert.Equal(new[] { "hp", "Hit" }, player.assemblies.Select(a => a.name));
             Assert.Equal(new[] { AssemblyKind.Property, AssemblyKind.Function }, player.assemblies.Select(a => a.kind));
             Assert.Equal(Clean.IndexOf("Hit"), player.assemblies[1].start);
+            Parameter d = Assert.Single(((Function)player.assemblies[1]).parameters);
+            Assert.Equal((Clean.IndexOf("d)"), Clean.IndexOf("d)") + 1), (d.start, d.end));
             Assert.Equal((AssemblyKind.Enum, "Kind"), (kind.kind, kind.name));
             Assert.Equal(new[] { "A", "B" }, kind.assemblies.Select(a => a.name));
             Assert.Equal(Clean.IndexOf("B }"), kind.assemblies[1].start);
@@ -48,6 +50,28 @@ namespace Mivalix.Tests
             var (_, _, errors) = CodeParser.ParseAndGenerateClasses(new Script("b.us", code), code);
             Error e = Assert.Single(errors);
             Assert.Equal("Missing close bracket", e.message);
+
+            // A block comment spanning lines keeps the rows of what follows it.
+            string commented = "/* one\n two */\n" + code;
+            (_, _, errors) = CodeParser.ParseAndGenerateClasses(new Script("b.us", commented), commented);
+            Assert.Equal(e.stackInfo.lineNumber + 2, Assert.Single(errors).stackInfo.lineNumber);
+        }
+
+        [Fact]
+        public void ParserFlagsIllegalHeadersAndTakesMixedConditionsAsCommands()
+        {
+            string code = Clean.Replace("void Hit(int d)", "void Hit(int d) -");
+            var (_, _, errors) = CodeParser.ParseAndGenerateClasses(new Script("c.us", code), code);
+            Assert.Equal("Invalid character in line", Assert.Single(errors).message);
+
+            code = Clean.Replace("hp = hp - d;", "foreach (var item in Items(d))\n            {\n            }");
+            (_, _, errors) = CodeParser.ParseAndGenerateClasses(new Script("c.us", code), code);
+            Assert.Empty(errors);
+
+            code = "class A\n{\n    event Hurt(int amount)\n}\n";
+            (_, var root, _) = CodeParser.ParseAndGenerateClasses(new Script("c.us", code), code);
+            Parameter amount = Assert.Single(((Mivalix.Assemblies.Event)root.assemblies[0].assemblies[0]).parameters);
+            Assert.Equal(code.IndexOf(")"), amount.end);
         }
 
         internal static (bool ok, string data) Compile(string code, bool generateCode)
