@@ -313,6 +313,11 @@ namespace Mivalix.CodeEditor
                 ? LineCommentPrefix
                 : ProtectedPrefix;
 
+            // A line comment's token stands as its own word, even right after an identifier, so
+            // the structural pass sees it and breaks the line after it.
+            if (prefix == LineCommentPrefix)
+                output.Append(' ');
+
             // The token index equals the list position, which RestoreProtectedParts relies on.
             string token = prefix + protectedParts.Count + "__";
             protectedParts.Add(value);
@@ -485,7 +490,16 @@ namespace Mivalix.CodeEditor
                 {
                     sb.Append(':');
 
-                    // ':' como sinal de um label/case/ternary fecha o case-line.
+                    // Only the ':' of a case or default label closes the case line; a ternary, a
+                    // base list or a named argument stays on its line.
+                    if (!pendingCaseColon)
+                    {
+                        prev = tok;
+                        hasPrev = true;
+                        atLineStart = false;
+                        continue;
+                    }
+
                     NewLine(sb);
 
                     if (pendingCaseColon)
@@ -837,7 +851,8 @@ namespace Mivalix.CodeEditor
 
                 string trimmed = line.TrimStart();
 
-                bool isOpenBrace = trimmed.StartsWith("{", StringComparison.Ordinal);
+                // A control-flow '{' ends its keyword's line, any other stands alone; both open.
+                bool isOpenBrace = trimmed.EndsWith("{", StringComparison.Ordinal);
                 bool isCloseBrace = trimmed.StartsWith("}", StringComparison.Ordinal);
 
                 // Classification is only done at brace depth 0 or 1, so statements inside method
@@ -1098,14 +1113,13 @@ namespace Mivalix.CodeEditor
                 // Número
                 if (char.IsDigit(c))
                 {
-                    // Digits and dots only. Suffixes such as 'f' become a separate word token,
-                    // which NeedsSpaceBeforeAtom then spaces apart.
+                    // Digits, dots and word characters, so suffixes such as 'f' and hexadecimal
+                    // digits stay in the number.
                     int start = i;
                     i++;
 
-                    // Trailing member access like "1.ToString" is absorbed as "1." followed by a
-                    // word.
-                    while (i < code.Length && (char.IsDigit(code[i]) || code[i] == '.'))
+                    // Trailing member access like "1.ToString" is absorbed into the number too.
+                    while (i < code.Length && (IsWordPart(code[i]) || code[i] == '.'))
                         i++;
 
                     tokens.Add(new Token

@@ -74,6 +74,13 @@ namespace Mivalix.Tests
             Assert.Equal(code.IndexOf(")"), amount.end);
         }
 
+        [Fact]
+        public void FormatterKeepsLiteralsTernariesCommentsAndBodyStatementsIntact()
+        {
+            string formatted = CodeFormatter.FormatUniScriptCode("class A { float f = 0x1F + 1.5f; void F() { if (x) { y = 1; } z = a ? b : c; w = y// why\n; } }");
+            Assert.Equal("class A\n{\n\tfloat f = 0x1F + 1.5f;\n\n\n\tvoid F()\n\t{\n\t\tif (x) {\n\t\t\ty = 1;\n\t\t}\n\t\tz = a?b:c;\n\t\tw = y // why\n;\n\t}\n}", formatted);
+        }
+
         internal static (bool ok, string data) Compile(string code, bool generateCode)
         {
             TypeComputation.FillOpDefinitions();
