@@ -290,6 +290,9 @@ namespace Mivalix.Lsp
                 tcs.TrySetResult(result);
             }
 
+            // A compile that never reports back completes the task after timeoutMs, with a
+            // result of its own so a late callback cannot change what the caller got.
+            Task.Delay(timeoutMs).ContinueWith(_ => tcs.TrySetResult(new CompileResult { SetupError = "compile timed out after " + timeoutMs + " ms" }));
             return tcs.Task;
         }
 
@@ -335,6 +338,8 @@ namespace Mivalix.Lsp
                 if (assetData == null) continue;
                 int itemType = assetData["itemType"]?.Value<int?>() ?? -1;
                 if (itemType != FrameworkItemType) continue;
+                // As in ComputeFrameworkKey, an item without an id is skipped.
+                if (string.IsNullOrEmpty(it["id"]?.ToString())) continue;
                 string extractedFolder = ExtractedFolder(assetData, storePath);
                 if (extractedFolder == null) continue;
                 // Missing bundle folders are skipped silently; their scripts are simply absent

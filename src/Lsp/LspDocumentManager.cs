@@ -77,7 +77,9 @@ namespace Mivalix.Lsp
             lock (gate)
             {
                 // Version, text and index are swapped together under the lock, so a snapshot never
-                // pairs new text with an old version.
+                // pairs new text with an old version. The document is looked up again, as it may
+                // have been closed or reopened meanwhile.
+                if (!docs.TryGetValue(u, out d)) return false;
                 d.Version = version;
                 d.Text = newText ?? string.Empty;
                 d.LineIndex = idx;

@@ -354,7 +354,7 @@ namespace Mivalix.Lsp
         {
             try
             {
-                Process process = Process.GetProcessById(pid);
+                using Process process = Process.GetProcessById(pid);
                 return process != null && !process.HasExited;
             }
             catch (Exception)
@@ -367,7 +367,8 @@ namespace Mivalix.Lsp
         {
             try
             {
-                return Process.GetCurrentProcess().Id;
+                using Process process = Process.GetCurrentProcess();
+                return process.Id;
             }
             catch (Exception)
             {

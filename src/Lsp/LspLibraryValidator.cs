@@ -40,6 +40,7 @@ namespace Mivalix.Lsp
         {
             public int Version;
             public int Length;
+            public string Code;
             public List<Issue> Issues;
         }
 
@@ -78,7 +79,7 @@ namespace Mivalix.Lsp
                     if (done.Contains(e.Uri)) continue;
                     if (e.IsFramework) continue;
                     // Disk entries have no version, so -1 is used and the cache match for them
-                    // rests only on the version and the text length.
+                    // rests on the text itself.
                     AppendCached(e.Uri, e.Content, null, -1, libs, allIssues);
                 }
 
@@ -89,11 +90,13 @@ namespace Mivalix.Lsp
                                          Dictionary<string, HashSet<string>> libs, List<Issue> issues)
         {
             int length = code?.Length ?? 0;
-            // A cache hit needs both the version and the length to match. An edit that keeps the
-            // same version and length returns the old issues.
+            // A cache hit needs both the version and the length to match, and for disk entries
+            // (version -1) the text too. An edit that keeps the same version and length returns
+            // the old issues.
             if (_byUri.TryGetValue(uri, out Cached cached)
                 && cached.Version == version
-                && cached.Length == length)
+                && cached.Length == length
+                && (version != -1 || cached.Code == code))
             {
                 if (cached.Issues != null) issues.AddRange(cached.Issues);
                 return;
@@ -103,7 +106,7 @@ namespace Mivalix.Lsp
             ScanOne(uri, code, lineIndex, libs, tmp);
             // The result is stored even when it is empty, so a clean file is not scanned again
             // until its version or length changes.
-            _byUri[uri] = new Cached { Version = version, Length = length, Issues = tmp };
+            _byUri[uri] = new Cached { Version = version, Length = length, Code = code, Issues = tmp };
             if (tmp.Count > 0) issues.AddRange(tmp);
         }
 

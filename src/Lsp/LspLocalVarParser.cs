@@ -298,17 +298,21 @@ namespace Mivalix.Lsp
             int cursor = afterName;
             int parenDepth = 0;
             int braceDepth = 0;
+            int angleDepth = 0;
             while (cursor < bodyEnd)
             {
                 char c = masked[cursor];
-                // A top-level ';' ends the declaration. Commas inside parentheses or braces, such
-                // as call arguments, do not start a new name.
+                // A top-level ';' ends the declaration. Commas inside parentheses, brackets,
+                // braces or type arguments (a '<' right after a name), such as call arguments,
+                // indices and generic types, do not start a new name.
                 if (c == ';' && parenDepth == 0 && braceDepth == 0) return;
-                if (c == '(') parenDepth++;
-                else if (c == ')') { if (parenDepth > 0) parenDepth--; }
+                if (c == '(' || c == '[') parenDepth++;
+                else if (c == ')' || c == ']') { if (parenDepth > 0) parenDepth--; }
+                else if (c == '<' && LspIdentUtil.IsIdentChar(masked[cursor - 1])) angleDepth++;
+                else if (c == '>') { if (angleDepth > 0) angleDepth--; }
                 else if (c == '{') braceDepth++;
                 else if (c == '}') { if (braceDepth > 0) braceDepth--; else return; }
-                else if (c == ',' && parenDepth == 0 && braceDepth == 0)
+                else if (c == ',' && parenDepth == 0 && braceDepth == 0 && angleDepth == 0)
                 {
                     int nameStart = SkipWs(masked, cursor + 1, bodyEnd);
                     int nameEnd = ReadIdent(masked, nameStart, bodyEnd);

@@ -339,8 +339,12 @@ namespace Mivalix.Lsp
             {
                 // Only drop the link if this loop still owns the transport. An evicted
                 // connection's cleanup must not clobber the ACTIVE link.
-                if (ReferenceEquals(transport, t)) { transport = null; RaiseConnectionState(false, null); }
-                lock (consoleLock) if (activeForConsole == this) activeForConsole = null;
+                // The console target goes with the link: a probe or an evicted client leaves it.
+                if (ReferenceEquals(transport, t))
+                {
+                    transport = null; RaiseConnectionState(false, null);
+                    lock (consoleLock) if (activeForConsole == this) activeForConsole = null;
+                }
             }
         }
 

@@ -143,11 +143,12 @@ namespace Mivalix.Lsp
             int len = text?.Length ?? 0;
             int hash = text != null ? text.GetHashCode() : 0;
 
-            // A version match alone is enough, and a length plus hash match covers a bumped
-            // version with identical text. Any collision in that hash would keep a stale parse.
+            // A version match alone is enough for an open buffer; workspace-only files all have
+            // version -1, so they, like a bumped version with identical text, need a length plus
+            // hash match. Any collision in that hash would keep a stale parse.
             if (byUri.TryGetValue(normalized, out entry) && entry.Root != null)
             {
-                if (entry.Version == version)
+                if (version != -1 && entry.Version == version)
                     return true;
                 if (entry.ContentLength == len && entry.ContentHash == hash)
                 {

@@ -4,6 +4,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Mivalix.Lsp;
+using Mivalix.Lsp.Providers;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -29,6 +30,27 @@ namespace Mivalix.Tests
             index.OffsetToPosition(99, out line, out ch);
             Assert.Equal((2, 2), (line, ch));
             Assert.Equal(9, index.length);
+        }
+
+        [Fact]
+        public void LocalsAreTheDeclaredNamesOnly()
+        {
+            string code = "void F() { var m = new Map<int, string>(); var n = grid[1, 2], k = 3; }";
+            var locals = LspLocalVarParser.Parse(code, code.IndexOf('{') + 1, code.Length - 1, null);
+            Assert.Equal(new[] { "m", "n", "k" }, locals.Select(l => l.Name));
+        }
+
+        [Fact]
+        public void SelectionRangesSeeBracketsBeforeATrailingComment()
+        {
+            string code = "void F()\n{\n    Run(a, // the first\n        b);\n}\n";
+            int at = code.IndexOf("b)");
+            new LineIndex(code).OffsetToPosition(at, out int line, out int ch);
+            var chain = LspSelectionRangeProvider.Build(code, new JArray(new JObject { ["line"] = line, ["character"] = ch }), null, "file:///a.us")[0];
+            var starts = new System.Collections.Generic.List<(int, int)>();
+            for (JToken r = chain; r != null; r = r["parent"]) starts.Add(((int)r["range"]["start"]["line"], (int)r["range"]["start"]["character"]));
+            Assert.Contains((2, 8), starts);
+            Assert.Contains((1, 1), starts);
         }
 
         /// <summary>Hands out its bytes in the reads given, to split or join messages.</summary>

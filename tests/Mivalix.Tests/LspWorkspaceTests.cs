@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using Mivalix.Lsp;
+using Mivalix.Runtime;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -44,15 +45,43 @@ namespace Mivalix.Tests
         }
 
         [Fact]
+        public void CompileThatNeverReportsBackEndsAtItsTimeout()
+        {
+            using var p = new TestProject();
+            var host = new UnityEngine.GameObject("compile").AddComponent<UnityEngine.MonoBehaviour>();
+            bool skip = RuntimeCompiler.skipYieldPerScript;
+            int budget = RuntimeCompiler.compileFrameBudgetMs;
+            // The compile gives the frame back after its first script, and no frame runs here.
+            RuntimeCompiler.skipYieldPerScript = false;
+            RuntimeCompiler.compileFrameBudgetMs = 0;
+            try
+            {
+                var task = new LspCompiler(Open(p), null).CompileAsync(host, p.StorePath, 200);
+                Assert.True(task.Wait(10000));
+                Assert.Contains("timed out", task.Result.SetupError);
+            }
+            finally
+            {
+                RuntimeCompiler.skipYieldPerScript = skip;
+                RuntimeCompiler.compileFrameBudgetMs = budget;
+                for (int frame = 0; frame < 100; frame++) UnityEngine.EngineLoop.RunFrame();
+            }
+        }
+
+        [Fact]
         public void SaveWritesTheBodyBackWithItsVersionRaised()
         {
             using var p = new TestProject();
             var workspace = Open(p);
             string uri = workspace.GetByItemId("s1").Uri;
+            var index = new LspWorkspaceIndex(workspace, null);
+            Assert.Contains("Player", index.ListAllTopLevel().Select(a => a.name));
             workspace.SaveToProject(uri, "// saved\n");
             var body = p.ReadBody("s1");
             Assert.Equal(("// saved\n", 2), (body.content, body.version));
             Assert.Equal("// saved\n", workspace.GetByUri(uri).Content);
+            // The index parses the saved text again, though a closed file has no version.
+            Assert.DoesNotContain("Player", index.ListAllTopLevel().Select(a => a.name));
 
             // A framework file is left alone.
             var framework = workspace.AllEntries.Single(e => e.IsFramework);

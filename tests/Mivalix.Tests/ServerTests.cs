@@ -224,6 +224,9 @@ namespace Mivalix.Tests
         {
             var prepare = client.Request("textDocument/prepareRename", At(player, TestProject.PlayerCode, "Hit", 1));
             Assert.Equal(6, (int)(prepare["range"] ?? prepare)["start"]["line"]);
+            // From a use in another file, the declaration is placed in its own file's lines.
+            prepare = client.Request("textDocument/prepareRename", At(enemy, TestProject.EnemyCode, "Hit", 1));
+            Assert.Equal((6, 13), ((int)prepare["range"]["start"]["line"], (int)prepare["range"]["start"]["character"]));
             var edit = client.Request("textDocument/rename", new JObject(At(player, TestProject.PlayerCode, "Hit", 1)) { ["newName"] = "Strike" });
             var changes = (JObject)(edit["changes"] ?? new JObject(edit["documentChanges"].Select(d => new JProperty((string)d["textDocument"]["uri"], d["edits"]))));
             Assert.Equal(new[] { enemy, player }, changes.Properties().Select(p => p.Name).OrderBy(u => u));
@@ -345,6 +348,9 @@ namespace Mivalix.Tests
         [Fact]
         public void ConsoleAndOpenInEditorReachTheClient()
         {
+            // A probe connection that comes and goes leaves the console with the editor.
+            using (var probe = new System.Net.Sockets.TcpClient("127.0.0.1", server.Port)) { }
+            Thread.Sleep(300);
             LspServer.PublishConsole(2, "careful", "s1", 4, 8);
             var console = client.WaitFor("$/uniscript/console");
             Assert.Equal(("careful", player, 4, 2), ((string)console["message"], (string)console["uri"], (int)console["line"], (int)console["level"]));

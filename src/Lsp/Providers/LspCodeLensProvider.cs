@@ -88,9 +88,9 @@ namespace Mivalix.Lsp.Providers
                     if (string.Equals(occ.Uri, uri, StringComparison.OrdinalIgnoreCase)
                         && occ.Start == declStart && occ.End == declEnd) continue;
                     capped++;
-                    // The count is bumped before the check, so the loop stops as soon as the count
-                    // reaches RefCap and the title switches to "50+ references".
-                    if (capped >= RefCap) { hitCap = true; break; }
+                    // The count is bumped before the check, so the loop stops at the first reference
+                    // past RefCap and the title switches to "50+ references".
+                    if (capped > RefCap) { hitCap = true; break; }
                     filtered.Add(occ);
                 }
             }

@@ -162,6 +162,15 @@ namespace Mivalix.Lsp.Providers
             var localType = LspReceiverResolver.TryResolveLocalType(code, enclosing, wordStart, receiver, index);
             if (localType != null) return localType;
 
+            // A parameter shadows a member of the same name, so it is looked up first.
+            if (enclosing is Function fenc && fenc.parameters != null)
+            {
+                foreach (var p in fenc.parameters)
+                {
+                    if (p.name == receiver) return index.FindTopLevelByName(p.type);
+                }
+            }
+
             if (enclosingClass != null)
             {
                 var memberRx = index.FindMemberByName(enclosingClass, receiver);
@@ -170,14 +179,6 @@ namespace Mivalix.Lsp.Providers
                 // is found.
                 if (memberRx is Property prx) return index.FindTopLevelByName(prx.type);
                 if (memberRx is Function frx) return index.FindTopLevelByName(frx.type);
-            }
-
-            if (enclosing is Function fenc && fenc.parameters != null)
-            {
-                foreach (var p in fenc.parameters)
-                {
-                    if (p.name == receiver) return index.FindTopLevelByName(p.type);
-                }
             }
 
             // The last resort treats the receiver as a type name, which covers static access like

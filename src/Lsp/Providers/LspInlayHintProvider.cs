@@ -243,10 +243,11 @@ namespace Mivalix.Lsp.Providers
                             return ParamNamesOf(f);
                     }
 
-                    // A dotted call that cannot be resolved returns null instead of falling back
-                    // to same-named members, which would give wrong hints.
-                    return null;
                 }
+                // A dotted call that cannot be resolved, such as one on a call result or an
+                // indexed item, returns null instead of falling back to same-named members,
+                // which would give wrong hints.
+                return null;
             }
 
             if (enclosingClass != null)

@@ -20,9 +20,11 @@ namespace Mivalix.Lsp.Providers
             if (sym is null) return JValue.CreateNull();
             if (sym.IsFramework) return JValue.CreateNull();
 
-            // The current document's code is passed so that the declaration offsets map against
-            // the text the request was made on.
-            LineIndex li = GetLineIndex(uri, workspace, documents, code);
+            // The declaration offsets map against the declaring file's text: the current
+            // document's code when the declaration is in it, else that file's own.
+            string declUri = sym.DeclUri ?? uri;
+            bool inThisFile = string.Equals(LspWorkspace.NormalizeUri(declUri), LspWorkspace.NormalizeUri(uri), StringComparison.OrdinalIgnoreCase);
+            LineIndex li = GetLineIndex(declUri, workspace, documents, inThisFile ? code : null);
             if (li is null) return JValue.CreateNull();
             if (sym.DeclStart < 0 || sym.DeclEnd < 0 || sym.DeclEnd < sym.DeclStart)
                 return JValue.CreateNull();

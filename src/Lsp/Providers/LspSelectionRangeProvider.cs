@@ -279,10 +279,10 @@ namespace Mivalix.Lsp.Providers
                 // walk is quadratic in line length on long lines.
                 if (IsInLineComment(code, i))
                 {
-                    // Skip to the start of the line.
+                    // Skip to the comment's "//", so code before it on the line is still walked.
                     int lineStart = i;
                     while (lineStart > 0 && code[lineStart - 1] != '\n') lineStart--;
-                    i = lineStart;
+                    i = code.IndexOf("//", lineStart, StringComparison.Ordinal);
                     continue;
                 }
 

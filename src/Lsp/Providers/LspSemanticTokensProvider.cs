@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Mivalix.Assemblies;
 using Mivalix.Runtime;
 using Newtonsoft.Json.Linq;
@@ -57,16 +58,17 @@ namespace Mivalix.Lsp.Providers
         private static HashSet<string> GetLibraryNames()
         {
             // Lazy cache without locking; concurrent first calls may each build a set, and the
-            // last assignment wins.
+            // last assignment wins. A set is published only once it is filled.
             if (_libraryNames != null) return _libraryNames;
-            _libraryNames = new HashSet<string>(StringComparer.Ordinal);
+            var libraryNames = new HashSet<string>(StringComparer.Ordinal);
             try
             {
                 string[] names = Libraries.StaticAssemblies ?? Array.Empty<string>();
-                for (int i = 0; i < names.Length; i++) if (!String.IsNullOrEmpty(names[i])) _libraryNames.Add(names[i]);
+                for (int i = 0; i < names.Length; i++) if (!String.IsNullOrEmpty(names[i])) libraryNames.Add(names[i]);
             }
             catch { /* defensive — library listing must never break the semantic-tokens endpoint. */ }
-            return _libraryNames;
+            _libraryNames = libraryNames;
+            return libraryNames;
         }
 
         /// <summary>
@@ -101,7 +103,8 @@ namespace Mivalix.Lsp.Providers
 
             // 3. Sort by line then char, then dedupe exact (line,char) duplicates — declaration tokens emitted
             //    as decls AND recognised later as usages would otherwise double-emit.
-            tokens.Sort((a, b) => a.Line == b.Line ? a.Char - b.Char : a.Line - b.Line);
+            //    The sort is stable, so a declaration token stays ahead of a usage at its position.
+            tokens = tokens.OrderBy(t => t.Line).ThenBy(t => t.Char).ToList();
 
             List<Token> deduped = new List<Token>(tokens.Count);
             Token last = default;
