@@ -45,7 +45,7 @@ namespace Mivalix.Tests
         }
 
         [Fact]
-        public void CompileThatNeverReportsBackEndsAtItsTimeout()
+        public async System.Threading.Tasks.Task CompileThatNeverReportsBackEndsAtItsTimeout()
         {
             using var p = new TestProject();
             var host = new UnityEngine.GameObject("compile").AddComponent<UnityEngine.MonoBehaviour>();
@@ -57,8 +57,8 @@ namespace Mivalix.Tests
             try
             {
                 var task = new LspCompiler(Open(p), null).CompileAsync(host, p.StorePath, 200);
-                Assert.True(task.Wait(10000));
-                Assert.Contains("timed out", task.Result.SetupError);
+                Assert.Same(task, await System.Threading.Tasks.Task.WhenAny(task, System.Threading.Tasks.Task.Delay(10000)));
+                Assert.Contains("timed out", (await task).SetupError);
             }
             finally
             {
