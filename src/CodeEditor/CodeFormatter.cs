@@ -502,8 +502,7 @@ namespace Mivalix.CodeEditor
 
                     NewLine(sb);
 
-                    if (pendingCaseColon)
-                        inCaseBlock = true;
+                    inCaseBlock = true;
 
                     pendingCaseColon = false;
 
