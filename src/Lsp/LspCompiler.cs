@@ -18,8 +18,8 @@ namespace Mivalix.Lsp
     /// </summary>
     public sealed class LspCompiler
     {
-        private const int ScriptItemType = 5;
-        private const int FrameworkItemType = 6;
+        private const int ScriptItemType = (int)UniAssetType.Script;
+        private const int FrameworkItemType = (int)UniAssetType.UniBundle;
 
         private readonly LspWorkspace workspace;
         private readonly LspDocumentManager documents;

@@ -460,7 +460,7 @@ namespace Mivalix.Lsp
             {
                 if (!handlers.TryGetValue(method, out var handler))
                 {
-                    response = LspProtocol.Error(id, -32601, "method '" + method + "' not found");
+                    response = LspProtocol.Error(id, LspProtocol.ErrorMethodNotFound, "method '" + method + "' not found");
                 }
                 else
                 {
@@ -471,7 +471,7 @@ namespace Mivalix.Lsp
             catch (Exception e)
             {
                 Debug.LogException(e);
-                response = LspProtocol.Error(id, -32603, e.Message + "\n" + e.StackTrace);
+                response = LspProtocol.Error(id, LspProtocol.ErrorInternal, e.Message + "\n" + e.StackTrace);
             }
 
             try { await t.WriteMessageAsync(response, token).ConfigureAwait(false); } catch { }

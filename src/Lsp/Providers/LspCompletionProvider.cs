@@ -204,7 +204,7 @@ namespace Mivalix.Lsp.Providers
                 var item = new JObject
                 {
                     ["label"]  = top.name,
-                    ["kind"]   = top.kind == AssemblyKind.Enum ? 13 : 7,
+                    ["kind"]   = top.kind == AssemblyKind.Enum ? LspProtocol.CompletionEnum : LspProtocol.CompletionClass,
                     ["sortText"] = topSort + top.name
                 };
                 if (!string.IsNullOrEmpty(ns)) {
@@ -238,7 +238,7 @@ namespace Mivalix.Lsp.Providers
                 items.Add(new JObject
                 {
                     ["label"]  = kw,
-                    ["kind"]   = 14, // Keyword
+                    ["kind"]   = LspProtocol.CompletionKeyword,
                     ["sortText"] = SortKeyword + kw
                 });
             }
@@ -259,7 +259,7 @@ namespace Mivalix.Lsp.Providers
                 items.Add(new JObject
                 {
                     ["label"]  = lib,
-                    ["kind"]   = 7, // Class — treat as type-like for icon
+                    ["kind"]   = LspProtocol.CompletionClass, // type-like icon
                     ["detail"] = "(static library)",
                     ["sortText"] = SortLibrary + lib
                 });
@@ -322,7 +322,7 @@ namespace Mivalix.Lsp.Providers
                 items.Add(new JObject
                 {
                     ["label"]         = name,
-                    ["kind"]          = 2, // Method
+                    ["kind"]          = LspProtocol.CompletionMethod,
                     ["detail"]        = detail,
                     ["documentation"] = MarkdownCodeBlock(doc),
                     ["sortText"]      = SortClassMember + name
@@ -445,7 +445,7 @@ namespace Mivalix.Lsp.Providers
                 var item = new JObject
                 {
                     ["label"]    = display,
-                    ["kind"]     = 6, // Variable
+                    ["kind"]     = LspProtocol.CompletionVariable,
                     ["detail"]   = param.type,
                     ["sortText"] = SortLocal + display
                 };
@@ -514,7 +514,7 @@ namespace Mivalix.Lsp.Providers
                 var item = new JObject
                 {
                     ["label"]    = display,
-                    ["kind"]     = 6, // Variable
+                    ["kind"]     = LspProtocol.CompletionVariable,
                     ["detail"]   = string.IsNullOrEmpty(typeText) ? null : typeText,
                     ["sortText"] = SortLocal + display
                 };
@@ -686,13 +686,13 @@ namespace Mivalix.Lsp.Providers
         private static int MapKind(AssemblyItem item)
         {
             switch (item.kind) {
-                case AssemblyKind.Class:     return 7;  // Class
-                case AssemblyKind.Function:  return 2;  // Method
-                case AssemblyKind.Property:  return 10; // Property
-                case AssemblyKind.Event:     return 23; // Event
-                case AssemblyKind.Enum:      return 13; // Enum
-                case AssemblyKind.EnumItem:  return 20; // EnumMember
-                default:                     return 1;  // Text
+                case AssemblyKind.Class:     return LspProtocol.CompletionClass;
+                case AssemblyKind.Function:  return LspProtocol.CompletionMethod;
+                case AssemblyKind.Property:  return LspProtocol.CompletionProperty;
+                case AssemblyKind.Event:     return LspProtocol.CompletionEvent;
+                case AssemblyKind.Enum:      return LspProtocol.CompletionEnum;
+                case AssemblyKind.EnumItem:  return LspProtocol.CompletionEnumMember;
+                default:                     return LspProtocol.CompletionText;
             }
         }
 

@@ -71,21 +71,21 @@ namespace Mivalix.Lsp.Providers
                 }
 
                 // Severity scheme:
-                //   1  Error       — untagged compiler messages.
-                //   2  Warning     — messages tagged "[LSP-WARN]".
-                //   3  Information — messages tagged "[LSP-INFO]".
-                //   4  Hint        — messages tagged "[LSP-HINT]".
+                //   Error       — untagged compiler messages.
+                //   Warning     — messages tagged "[LSP-WARN]".
+                //   Information — messages tagged "[LSP-INFO]".
+                //   Hint        — messages tagged "[LSP-HINT]".
                 // The tag is stripped from the user-visible message.
                 string rawMsg = e.message ?? string.Empty;
-                int severity = 1;
+                int severity = LspProtocol.SeverityError;
                 const string WarnTag = "[LSP-WARN]";
                 const string InfoTag = "[LSP-INFO]";
                 const string HintTag = "[LSP-HINT]";
                 // Tags are matched case-sensitively and only at the very start of the message. The
                 // stripped message also feeds DeriveCode and DeriveTags.
-                if (rawMsg.StartsWith(WarnTag))      { severity = 2; rawMsg = rawMsg.Substring(WarnTag.Length).TrimStart(); }
-                else if (rawMsg.StartsWith(InfoTag)) { severity = 3; rawMsg = rawMsg.Substring(InfoTag.Length).TrimStart(); }
-                else if (rawMsg.StartsWith(HintTag)) { severity = 4; rawMsg = rawMsg.Substring(HintTag.Length).TrimStart(); }
+                if (rawMsg.StartsWith(WarnTag))      { severity = LspProtocol.SeverityWarning; rawMsg = rawMsg.Substring(WarnTag.Length).TrimStart(); }
+                else if (rawMsg.StartsWith(InfoTag)) { severity = LspProtocol.SeverityInformation; rawMsg = rawMsg.Substring(InfoTag.Length).TrimStart(); }
+                else if (rawMsg.StartsWith(HintTag)) { severity = LspProtocol.SeverityHint; rawMsg = rawMsg.Substring(HintTag.Length).TrimStart(); }
 
                 var d = new JObject
                 {

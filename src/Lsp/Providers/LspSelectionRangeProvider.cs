@@ -40,8 +40,8 @@ namespace Mivalix.Lsp.Providers
                 JToken p = positions[i];
                 // Missing or null line/character fields fall back to 0, so a malformed position
                 // resolves to the start of the file instead of failing the whole request.
-                int line = (int)(p?["line"]?.Value<int?>() ?? 0);
-                int ch = (int)(p?["character"]?.Value<int?>() ?? 0);
+                int line = p?["line"]?.Value<int?>() ?? 0;
+                int ch = p?["character"]?.Value<int?>() ?? 0;
                 int offset = lineIndex.PositionToOffset(line, ch);
 
                 JObject chain = BuildChainForOffset(code, offset, lineIndex, index, uri);

@@ -128,17 +128,15 @@ namespace Mivalix.Lsp.Providers
         {
             switch (kind)
             {
-                // These numbers are the LSP SymbolKind values, for example Class 5, Method 6,
-                // Property 7, Event 24, Enum 10 and EnumMember 22. Any other kind is shown as
-                // Field (8).
-                case AssemblyKind.Class:     return 5;
-                case AssemblyKind.Function:  return 6;
-                case AssemblyKind.Property:  return 7;
-                case AssemblyKind.Event:     return 24;
-                case AssemblyKind.Enum:      return 10;
-                case AssemblyKind.EnumItem:  return 22;
-                case AssemblyKind.Library:   return 3;
-                default:                     return 8;
+                // Any other kind is shown as a field.
+                case AssemblyKind.Class:     return LspProtocol.SymbolClass;
+                case AssemblyKind.Function:  return LspProtocol.SymbolMethod;
+                case AssemblyKind.Property:  return LspProtocol.SymbolProperty;
+                case AssemblyKind.Event:     return LspProtocol.SymbolEvent;
+                case AssemblyKind.Enum:      return LspProtocol.SymbolEnum;
+                case AssemblyKind.EnumItem:  return LspProtocol.SymbolEnumMember;
+                case AssemblyKind.Library:   return LspProtocol.SymbolNamespace;
+                default:                     return LspProtocol.SymbolField;
             }
         }
 
