@@ -86,7 +86,7 @@ namespace Mivalix.Lsp
                 LspInstanceFile.PublishPort(port);
                 Debug.Log(port == preferred
                     ? $"[LSP] listening on tcp://127.0.0.1:{port}/ (LSP Content-Length framing, JSON-RPC 2.0)"
-                    : $"[LSP] port {preferred} was taken (another studio instance owns it) — listening on tcp://127.0.0.1:{port}/ instead; editors discover it through {".uniscript-lsp.json"}");
+                    : $"[LSP] port {preferred} was taken (another studio instance owns it) — listening on tcp://127.0.0.1:{port}/ instead; editors discover it through {LspInstanceFile.HandshakeFileName}");
             }
             catch (Exception e)
             {
