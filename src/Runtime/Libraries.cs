@@ -12,13 +12,13 @@ namespace Mivalix.Runtime
             // Looks up the interface named "I" plus the entry, e.g. index 1 gives
             // "Mivalix.Runtime.Libs.IAssert"; an index outside the list throws
             // IndexOutOfRangeException.
-            var typeName = "Mivalix.Runtime.Libs.I" + StaticAssemblies[index];
+            var typeName = libraryDomain + ".I" + StaticAssemblies[index];
             // Type.GetType with a name that is not assembly-qualified searches only the calling
             // assembly and mscorlib.
             var interfaceType = Type.GetType(typeName);
             if (interfaceType == null)
             {
-                Console.Error.WriteLine("[LibrariesShim] Type.GetType returned null for: " + typeName + " \u2014 interface missing from Hosting/LibraryInterfaces.cs?");
+                Console.Error.WriteLine("[Libraries] Type.GetType returned null for: " + typeName + " \u2014 interface missing from " + libraryDomain + "?");
                 // A missing interface is logged and yields no methods rather than throwing.
                 return Array.Empty<MethodInfo>();
             }
