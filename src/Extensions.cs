@@ -20,7 +20,7 @@ namespace Mivalix{
 	    	{
 				// Keywords are used as raw regex patterns, and each pass runs over the output of
 				// the previous one, so a later keyword can match text inside tags added earlier.
-				return keywords.Select(word => word).Aggregate(text, (current, pattern) =>
+				return keywords.Aggregate(text, (current, pattern) =>
 	                Regex.Replace(current, pattern, string.Format("<color={0}>{1}</color>", color, "$0")));
 		    }
 		    else
