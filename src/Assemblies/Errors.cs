@@ -9,7 +9,7 @@ namespace Mivalix.Assemblies
         /// </summary>
         public static string mismatchingCloseBracket = "Mismatching close bracket found";
         public static string missingCloseBracket = "Missing close bracket";
-        public static string openBrackedRequired = "Opening bracket is required";
+        public static string openBracketRequired = "Opening bracket is required";
         public static string cannotPutNamespaceInsideOfAClass = "Namespaces cannot be located inside of a class or a method";
         public static string reservedKeyword = "Reserved keywords cannot be used as type or object names";
         public static string identifierExpected = "Identifier expected";
@@ -20,7 +20,7 @@ namespace Mivalix.Assemblies
         /// {0} takes the keyword text.
         /// </summary>
         public static string keywordCannotBeApplied = "Keyword {0} cannot be applied to this object";
-        public static string duplicateProtectionModified = "Duplicate protection modifier";
+        public static string duplicateProtectionModifier = "Duplicate protection modifier";
         public static string duplicateModifier = "Duplicate {0} modifier";
         public static string unknownModifier = "Unknown modifier";
         public static string functionsCannotContainClass = "Functions cannot contain a class";
@@ -34,7 +34,7 @@ namespace Mivalix.Assemblies
         public static string invalidMethodContainer = "Methods must be inside of a class";
         public static string invalidEventContainer = "Events must be inside of a class";
         public static string syntaxError = "Syntax error";
-        public static string unknownIdentifer = "Unknown identifier";
+        public static string unknownIdentifier = "Unknown identifier";
         public static string invalidNamespace = "Undefined using reference: {0}";
         /// <summary>
         /// {0} is the close found and {1} the close expected.
@@ -48,7 +48,7 @@ namespace Mivalix.Assemblies
         public static string missingExpression = "Missing expression";
         public static string invalidForDefinition = "Invalid \"for\" command definition";
         public static string invalidForEachDefinition = "Invalid \"foreach\" command definition";
-        public static string invalidLineDelimeter = "Invalid line delimeter found";
+        public static string invalidLineDelimiter = "Invalid line delimeter found";
         public static string nonClosedEquation = "Equation must be closed with ;";
         /// <summary>
         /// Fields are mutable statics, so any assignment changes the message for every later error

@@ -4,7 +4,7 @@ namespace Mivalix.Assemblies{
     public class Namespace{
         public Namespace parentNamespace;
         public string namespaces;
-        public List<Using> usigns = new List<Using>();
+        public List<Using> usings = new List<Using>();
         public List<Namespace> namespaceList = new List<Namespace>();
 
         /// <summary>
@@ -14,15 +14,15 @@ namespace Mivalix.Assemblies{
         public Namespace(Namespace parentNamespace, string namespaces){
             this.parentNamespace = parentNamespace;
             if(parentNamespace != null){
-                foreach (Using usigns in parentNamespace.usigns){
-                    this.usigns.Add(usigns);
+                foreach (Using parentUsing in parentNamespace.usings){
+                    this.usings.Add(parentUsing);
                 }
             }
             this.namespaces = (parentNamespace == null || parentNamespace.namespaces == "" ? "" : parentNamespace.namespaces + ".") + namespaces;
         }
 
-        public void AddUsing(Using usigns){
-            this.usigns.Add(usigns);
+        public void AddUsing(Using usingItem){
+            this.usings.Add(usingItem);
         }
         public void AddNamespace(Namespace namespaces){
             this.namespaceList.Add(namespaces);

@@ -574,12 +574,12 @@ namespace Mivalix.CodeEditor
                 else
                 if (index < keywords.Count - 2)
                 {
-                    AddError(script, Errors.openBrackedRequired, code, keywords[index + 1].end, assembly, errors);
+                    AddError(script, Errors.openBracketRequired, code, keywords[index + 1].end, assembly, errors);
                 }
                 else
                 if (line.blocks == null)
                 {
-                    AddError(script, Errors.openBrackedRequired, code, keywords[index + 1].end, assembly, errors);
+                    AddError(script, Errors.openBracketRequired, code, keywords[index + 1].end, assembly, errors);
                 }
                 else
                 if (assembly.kind != AssemblyKind.Root)
@@ -685,12 +685,12 @@ namespace Mivalix.CodeEditor
                 else
                 if (index < keywords.Count - 2)
                 {
-                    AddError(script, Errors.openBrackedRequired, code, keywords[index + 1].end, assembly, errors);
+                    AddError(script, Errors.openBracketRequired, code, keywords[index + 1].end, assembly, errors);
                 }
                 else
                 if (line.blocks == null)
                 {
-                    AddError(script, Errors.openBrackedRequired, code, keywords[index + 1].end, assembly, errors);
+                    AddError(script, Errors.openBracketRequired, code, keywords[index + 1].end, assembly, errors);
                 }
                 else
                 if (assembly.kind == AssemblyKind.Function)
@@ -719,7 +719,7 @@ namespace Mivalix.CodeEditor
                         {
                             if (protectionDone)
                             {
-                                AddError(script, Errors.duplicateProtectionModified, code, keywords[i].start, assembly, errors);
+                                AddError(script, Errors.duplicateProtectionModifier, code, keywords[i].start, assembly, errors);
                                 continue;
                             }
 
@@ -731,7 +731,7 @@ namespace Mivalix.CodeEditor
                         {
                             if (protectionDone)
                             {
-                                AddError(script, Errors.duplicateProtectionModified, code, keywords[i].start, assembly, errors);
+                                AddError(script, Errors.duplicateProtectionModifier, code, keywords[i].start, assembly, errors);
                                 continue;
                             }
 
@@ -743,7 +743,7 @@ namespace Mivalix.CodeEditor
                         {
                             if (protectionDone)
                             {
-                                AddError(script, Errors.duplicateProtectionModified, code, keywords[i].start, assembly, errors);
+                                AddError(script, Errors.duplicateProtectionModifier, code, keywords[i].start, assembly, errors);
                                 continue;
                             }
 
@@ -814,12 +814,12 @@ namespace Mivalix.CodeEditor
                 else
                 if (index < keywords.Count - 2)
                 {
-                    AddError(script, Errors.openBrackedRequired, code, keywords[index + 1].end, assembly, errors);
+                    AddError(script, Errors.openBracketRequired, code, keywords[index + 1].end, assembly, errors);
                 }
                 else
                 if (line.blocks == null)
                 {
-                    AddError(script, Errors.openBrackedRequired, code, keywords[index + 1].end, assembly, errors);
+                    AddError(script, Errors.openBracketRequired, code, keywords[index + 1].end, assembly, errors);
                 }
                 else
                 if (assembly.kind == AssemblyKind.Function)
@@ -847,7 +847,7 @@ namespace Mivalix.CodeEditor
                         {
                             if (protectionDone)
                             {
-                                AddError(script, Errors.duplicateProtectionModified, code, keywords[i].start, assembly, errors);
+                                AddError(script, Errors.duplicateProtectionModifier, code, keywords[i].start, assembly, errors);
                                 continue;
                             }
 
@@ -859,7 +859,7 @@ namespace Mivalix.CodeEditor
                         {
                             if (protectionDone)
                             {
-                                AddError(script, Errors.duplicateProtectionModified, code, keywords[i].start, assembly, errors);
+                                AddError(script, Errors.duplicateProtectionModifier, code, keywords[i].start, assembly, errors);
                                 continue;
                             }
 
@@ -871,7 +871,7 @@ namespace Mivalix.CodeEditor
                         {
                             if (protectionDone)
                             {
-                                AddError(script, Errors.duplicateProtectionModified, code, keywords[i].start, assembly, errors);
+                                AddError(script, Errors.duplicateProtectionModifier, code, keywords[i].start, assembly, errors);
                                 continue;
                             }
 
@@ -1284,7 +1284,7 @@ namespace Mivalix.CodeEditor
 
                 if (propertyName == null)
                 {
-                    AddError(script, Errors.unknownIdentifer, code, line.start, assembly, errors);
+                    AddError(script, Errors.unknownIdentifier, code, line.start, assembly, errors);
                     // A line in a class that looks like no property is reported and then returns
                     // false, which lets CheckEnumItem try it; that check only acts inside enums.
                     return false;

@@ -28,9 +28,9 @@ namespace Mivalix.Lsp.Providers
             if (code == null)
                 code = string.Empty;
 
-            // The field names usigns and usings come from the parsed Using model. A file that
-            // fails to parse is treated as having no imports.
-            var existingUsings = index.GetNamespaces(uri)?.usigns ?? new List<Using>();
+            // The namespace's usings are the file's parsed Using items. A file that fails to
+            // parse is treated as having no imports.
+            var existingUsings = index.GetNamespaces(uri)?.usings ?? new List<Using>();
             var importedSet = BuildImportedSet(existingUsings);
             // Derive the file's own namespace once (outside the diagnostic
             // loop) so FindCandidateNamespaces can skip the namespace the
