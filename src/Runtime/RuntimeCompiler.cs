@@ -43,7 +43,7 @@ namespace Mivalix.Runtime
         };
 
         /// <summary>
-        /// Operators grouped by SplitAritmethicOperations into one Eval before the looser operators
+        /// Operators grouped by SplitArithmeticOperations into one Eval before the looser operators
         /// are evaluated. Plus and Minus are not in this list, so they stay at the outer level.
         /// </summary>
         private Operand[] arithmeticOperations =
@@ -295,7 +295,7 @@ namespace Mivalix.Runtime
 
             // The signature is each parameter's full name with a leading comma, for example
             // ",Global.int,Global.float". A method without parameters gets "".
-            // CompareParemeterSignatures splits on ',' and compares every piece, including the
+            // CompareParameterSignatures splits on ',' and compares every piece, including the
             // leading empty one.
             StringBuilder paramSignature = new StringBuilder(100);
             var parameters = methodInfo.GetParameters();
@@ -449,9 +449,9 @@ namespace Mivalix.Runtime
                                 if (subAssembly.kind == AssemblyKind.Property)
                                 {
                                     var subAssemblyProperty = (Property)subAssembly;
-                                    var resolvedAndAssigment = FindAssemblyIncludingUsings(subAssembly, subAssemblyProperty.type);
+                                    var resolvedAndAssignment = FindAssemblyIncludingUsings(subAssembly, subAssemblyProperty.type);
 
-                                    if (resolvedAndAssigment == null && subAssemblyProperty.type != null)
+                                    if (resolvedAndAssignment == null && subAssemblyProperty.type != null)
                                     {
                                         // Finds the last non-blank character before the property
                                         // name. The type name ends there, so the error span is
@@ -470,8 +470,8 @@ namespace Mivalix.Runtime
                                     {
                                         // If the type was not found, this branch also runs when
                                         // type is null.
-                                        subAssemblyProperty.cls = resolvedAndAssigment.addr.c;
-                                        subAssemblyProperty.returnAssembly = resolvedAndAssigment;
+                                        subAssemblyProperty.cls = resolvedAndAssignment.addr.c;
+                                        subAssemblyProperty.returnAssembly = resolvedAndAssignment;
                                     }
 
                                     // An initializer was built by GenerateStaticExecutionCode, so
@@ -487,7 +487,7 @@ namespace Mivalix.Runtime
 
                                             if (breakOnError) break;
                                         }
-                                        else if(!CompareParemeterAssemblies(subAssemblyProperty.att.assembly, subAssemblyProperty.returnAssembly))
+                                        else if(!CompareParameterAssemblies(subAssemblyProperty.att.assembly, subAssemblyProperty.returnAssembly))
                                         {
                                             LogParseError(silent, script, $"Mismatching equation type. Property expects {subAssemblyProperty.type} value",
                                                 subAssemblyProperty.att.index + 1, subAssemblyProperty.att.index + 1 + subAssemblyProperty.name.Length);
@@ -939,11 +939,11 @@ namespace Mivalix.Runtime
                     Array.IndexOf(minusOperations, context.ops[i - 2].op) >= 0)
                 {
                     var combinedContext = CombineOperations(context, i - 1, 2);
-                    SplitAritmethicOperations(combinedContext);
+                    SplitArithmeticOperations(combinedContext);
                 }
             }
 
-            SplitAritmethicOperations(context);
+            SplitArithmeticOperations(context);
         }
 
 
@@ -951,7 +951,7 @@ namespace Mivalix.Runtime
         /// Wraps each maximal run of *, / and % with the operands on both sides into one Eval. For
         /// example, [a, +, b, *, c, /, d] wraps positions 2 to 6 ("b * c / d") as one run.
         /// </summary>
-        private void SplitAritmethicOperations(Context context)
+        private void SplitArithmeticOperations(Context context)
         {
             List<(int StartIndex, int Length)> indexReferences = null;
 
@@ -1612,7 +1612,7 @@ namespace Mivalix.Runtime
                     LogParseError(silent, script, "A class name expected", firstOfSection.end, firstOfSection.end);
                     return false;
                 }
-                if (!CheckIfKeywordVaildForName(section.scopes[1]))
+                if (!CheckIfKeywordValidForName(section.scopes[1]))
                 {
                     LogParseError(silent, script, "Class name is not valid", section.scopes[1].start, section.scopes[1].end);
                     return false;
@@ -1692,7 +1692,7 @@ namespace Mivalix.Runtime
                     LogParseError(silent, script, "A using name expected", firstOfSection.end, firstOfSection.end);
                     return false;
                 }
-                if (!CheckIfKeywordVaildForDotName(section.scopes[1]))
+                if (!CheckIfKeywordValidForDotName(section.scopes[1]))
                 {
                     LogParseError(silent, script, "Using name is not valid", section.scopes[1].start, section.scopes[1].end);
                     return false;
@@ -1734,7 +1734,7 @@ namespace Mivalix.Runtime
                     LogParseError(silent, script, "A namespace name expected", firstOfSection.end, firstOfSection.end);
                     return false;
                 }
-                if (!CheckIfKeywordVaildForDotName(section.scopes[1]))
+                if (!CheckIfKeywordValidForDotName(section.scopes[1]))
                 {
                     LogParseError(silent, script, "Namespace name is not valid", section.scopes[1].start, section.scopes[1].end);
                     return false;
@@ -1773,7 +1773,7 @@ namespace Mivalix.Runtime
                     LogParseError(silent, script, "An enum name expected", firstOfSection.end, firstOfSection.end);
                     return false;
                 }
-                if (!CheckIfKeywordVaildForName(section.scopes[1]))
+                if (!CheckIfKeywordValidForName(section.scopes[1]))
                 {
                     LogParseError(silent, script, "Enum name is not valid", section.scopes[1].start, section.scopes[1].end);
                     return false;
@@ -1825,7 +1825,7 @@ namespace Mivalix.Runtime
                     LogParseError(silent, script, "An event name expected", firstOfSection.end, firstOfSection.end);
                     return false;
                 }
-                if (!CheckIfKeywordVaildForName(section.scopes[1]))
+                if (!CheckIfKeywordValidForName(section.scopes[1]))
                 {
                     LogParseError(silent, script, "Event name is not valid", section.scopes[1].start, section.scopes[1].end);
                     return false;
@@ -1880,7 +1880,7 @@ namespace Mivalix.Runtime
                     LogParseError(silent, script, "A variable type expected", firstOfSection.end, firstOfSection.end);
                     return false;
                 }
-                if (!CheckIfKeywordVaildForName(section.scopes[0]))
+                if (!CheckIfKeywordValidForName(section.scopes[0]))
                 {
                     LogParseError(silent, script, "Variable type is not valid", section.scopes[0].start, section.scopes[0].end);
                     return false;
@@ -1890,7 +1890,7 @@ namespace Mivalix.Runtime
                     LogParseError(silent, script, "A variable name expected", section.scopes[0].end, section.scopes[0].end);
                     return false;
                 }
-                if (!CheckIfKeywordVaildForName(section.scopes[1]))
+                if (!CheckIfKeywordValidForName(section.scopes[1]))
                 {
                     LogParseError(silent, script, "Variable name is not valid", section.scopes[1].start, section.scopes[1].end);
                     return false;
@@ -1990,7 +1990,7 @@ namespace Mivalix.Runtime
                             LogParseError(silent, script, "A return variable type expected", firstOfSection.end, firstOfSection.end);
                             return false;
                         }
-                        if (!CheckIfKeywordVaildForName(section.scopes[0]))
+                        if (!CheckIfKeywordValidForName(section.scopes[0]))
                         {
                             LogParseError(silent, script, "Return type is not valid", section.scopes[0].start, section.scopes[0].end);
                             return false;
@@ -2000,7 +2000,7 @@ namespace Mivalix.Runtime
                             LogParseError(silent, script, "A method name expected", section.scopes[0].end, section.scopes[0].end);
                             return false;
                         }
-                        if (!CheckIfKeywordVaildForName(section.scopes[1]))
+                        if (!CheckIfKeywordValidForName(section.scopes[1]))
                         {
                             LogParseError(silent, script, "Method name is not valid", section.scopes[1].start, section.scopes[1].end);
                             return false;
@@ -2073,7 +2073,7 @@ namespace Mivalix.Runtime
                         LogParseError(silent, script, "A variable type expected", firstOfSection.start, firstOfSection.end);
                         return false;
                     }
-                    if (!CheckIfKeywordVaildForName(section.scopes[i]))
+                    if (!CheckIfKeywordValidForName(section.scopes[i]))
                     {
                         LogParseError(silent, script, "Variable type is not valid", section.scopes[i].start, section.scopes[i].end);
                         return false;
@@ -2083,7 +2083,7 @@ namespace Mivalix.Runtime
                         LogParseError(silent, script, "A variable name expected", section.scopes[i].end, section.scopes[i].end);
                         return false;
                     }
-                    if (!CheckIfKeywordVaildForName(section.scopes[i + 1]))
+                    if (!CheckIfKeywordValidForName(section.scopes[i + 1]))
                     {
                         LogParseError(silent, script, "Variable name is not valid", section.scopes[i + 1].start, section.scopes[i + 1].end);
                         return false;
@@ -2156,7 +2156,7 @@ namespace Mivalix.Runtime
                         LogParseError(silent, script, "A name expected", firstOfSection.start, firstOfSection.end);
                         return false;
                     }
-                    if (!CheckIfKeywordVaildForName(section.scopes[i]))
+                    if (!CheckIfKeywordValidForName(section.scopes[i]))
                     {
                         LogParseError(silent, script, "Name is not valid", section.scopes[i].start, section.scopes[i].end);
                         return false;
@@ -2694,7 +2694,7 @@ namespace Mivalix.Runtime
             }
             else if (section.scopes.Count > 1 && (section.scopes[1].groupType == GroupType.Equation))
             {
-                if (!CheckIfKeywordVaildForName(firstOfSection))
+                if (!CheckIfKeywordValidForName(firstOfSection))
                 {
                     LogParseError(silent, script, "Variable name is not valid", firstOfSection.start, firstOfSection.end);
                     return false;
@@ -2765,7 +2765,7 @@ namespace Mivalix.Runtime
                                 section.scopes[1].start + 1, section.scopes[1].start + 1);
                         return false;
                     }
-                    else if (!CompareParemeterAssemblies(def.assembly, property.returnAssembly))
+                    else if (!CompareParameterAssemblies(def.assembly, property.returnAssembly))
                     {
                         LogParseError(silent, script, $"Mismatching equation type. Property expects {property.type} value",
                                 section.scopes[1].start + 1, section.scopes[1].start + 1);
@@ -2776,7 +2776,7 @@ namespace Mivalix.Runtime
             else if (section.scopes.FindIndex(item => item.groupType == GroupType.Parenthesis || item.groupType == GroupType.CurlyBracket) == -1 &&
                 GetActualKeywordsNumber(section) > 2 && firstOfSection.groupType == GroupType.None && section.scopes[1].groupType == GroupType.None)
             {
-                if (!CheckIfKeywordVaildForName(firstOfSection))
+                if (!CheckIfKeywordValidForName(firstOfSection))
                 {
                     LogParseError(silent, script, "Variable type is not valid", firstOfSection.start, firstOfSection.end);
                     return false;
@@ -2786,7 +2786,7 @@ namespace Mivalix.Runtime
                     LogParseError(silent, script, "A variable name expected", firstOfSection.end, firstOfSection.end);
                     return false;
                 }
-                if (!CheckIfKeywordVaildForName(section.scopes[1]))
+                if (!CheckIfKeywordValidForName(section.scopes[1]))
                 {
                     LogParseError(silent, script, "Variable name is not valid", section.scopes[1].start, section.scopes[1].end);
                     return false;
@@ -2878,7 +2878,7 @@ namespace Mivalix.Runtime
                                 section.scopes[2].start + 1, section.scopes[2].start + 1);
                         return false;
                     }
-                    else if (!CompareParemeterAssemblies(def.assembly, property.returnAssembly))
+                    else if (!CompareParameterAssemblies(def.assembly, property.returnAssembly))
                     {
                         LogParseError(silent, script, $"Mismatching equation type. Property expects {property.type} value",
                                 section.scopes[2].start + 1, section.scopes[2].start + 1);
@@ -3262,12 +3262,12 @@ namespace Mivalix.Runtime
 
                                                     matcherMethod = null;
                                                     // Overloads are matched exactly first; then the
-                                                    // looser rules of CompareParemeterTypes are tried
+                                                    // looser rules of CompareParameterTypes are tried
                                                     // (int to float, null, object).
-                                                    matcherMethod = methodTargets.Find(obj => obj.name == type && CompareParemeterSignatures(paramSignature.ToString(), obj.signature, true));
+                                                    matcherMethod = methodTargets.Find(obj => obj.name == type && CompareParameterSignatures(paramSignature.ToString(), obj.signature, true));
                                                     if (matcherMethod == null)
                                                     {
-                                                        matcherMethod = methodTargets.Find(obj => obj.name == type && CompareParemeterSignatures(paramSignature.ToString(), obj.signature, false));
+                                                        matcherMethod = methodTargets.Find(obj => obj.name == type && CompareParameterSignatures(paramSignature.ToString(), obj.signature, false));
                                                     }
 
                                                     if (matcherMethod == null)
@@ -3404,17 +3404,17 @@ namespace Mivalix.Runtime
                                                         }
 
                                                         matcherMethod = null;
-                                                        matcherMethod = targets.Find(obj => obj.name == name && CompareParemeterSignatures(paramSignature.ToString(), obj.signature, true));
+                                                        matcherMethod = targets.Find(obj => obj.name == name && CompareParameterSignatures(paramSignature.ToString(), obj.signature, true));
                                                         if (matcherMethod == null)
                                                         {
-                                                            matcherMethod = targets.Find(obj => obj.name == name && CompareParemeterSignatures(paramSignature.ToString(), obj.signature, false));
+                                                            matcherMethod = targets.Find(obj => obj.name == name && CompareParameterSignatures(paramSignature.ToString(), obj.signature, false));
                                                         }
 
                                                         // The '#'-prefixed overload fallback for plain
                                                         // calls, matching with the loose rules only.
                                                         if (!backingExplicit && matcherMethod == null)
                                                         {
-                                                            matcherMethod = targets.Find(obj => obj.name == "#" + name && CompareParemeterSignatures(paramSignature.ToString(), obj.signature, false));
+                                                            matcherMethod = targets.Find(obj => obj.name == "#" + name && CompareParameterSignatures(paramSignature.ToString(), obj.signature, false));
                                                         }
 
                                                         if (matcherMethod == null)
@@ -3633,10 +3633,10 @@ namespace Mivalix.Runtime
                                                         }
 
                                                         Assembly matcherMethod = null;
-                                                        matcherMethod = methodTargets.Find(obj => CompareParemeterSignatures(paramSignature.ToString(), obj.signature));
+                                                        matcherMethod = methodTargets.Find(obj => CompareParameterSignatures(paramSignature.ToString(), obj.signature));
                                                         if (matcherMethod == null)
                                                         {
-                                                            matcherMethod = methodTargets.Find(obj => CompareParemeterSignatures(paramSignature.ToString(), obj.signature, false));
+                                                            matcherMethod = methodTargets.Find(obj => CompareParameterSignatures(paramSignature.ToString(), obj.signature, false));
                                                         }
 
                                                         if (matcherMethod == null)
@@ -3797,7 +3797,7 @@ namespace Mivalix.Runtime
                                                 scp.end, scp.end);
                                         return false;
                                     }
-                                    else if (!CompareParemeterAssemblies(def.assembly, leftProperty.returnAssembly))
+                                    else if (!CompareParameterAssemblies(def.assembly, leftProperty.returnAssembly))
                                     {
                                         LogParseError(silent, script, $"Mismatching equation type. Property expects {leftProperty.type} value",
                                                 scp.end, scp.end);
@@ -3896,7 +3896,7 @@ namespace Mivalix.Runtime
                         return false;
                     }
                     else
-                    if (!CompareParemeterAssemblies(compareOpList[i].atts[0].assembly, assembly.subs[i].returnAssembly))
+                    if (!CompareParameterAssemblies(compareOpList[i].atts[0].assembly, assembly.subs[i].returnAssembly))
                     {
                         LogParseError(silent, script, "Parameter type does not match with the signature", compareOpList[i].atts[0].index, compareOpList[i].atts[0].index);
                         return false;
@@ -3920,7 +3920,7 @@ namespace Mivalix.Runtime
         /// ",Global.int" splits into ["", "Global.int"], and the empty first pieces always match.
         /// Different argument counts never match.
         /// </summary>
-        private bool CompareParemeterSignatures(string sourceS, string targetS, bool checkExact = true)
+        private bool CompareParameterSignatures(string sourceS, string targetS, bool checkExact = true)
         {
             var sourceSignatures = sourceS.Split(',');
             var targetSignatures = targetS.Split(',');
@@ -3932,7 +3932,7 @@ namespace Mivalix.Runtime
 
             for (int i = 0; i < sourceSignatures.Length; i++)
             {
-                if (!CompareParemeterTypes(sourceSignatures[i], targetSignatures[i], checkExact))
+                if (!CompareParameterTypes(sourceSignatures[i], targetSignatures[i], checkExact))
                 {
                     return false;
                 }
@@ -3941,7 +3941,7 @@ namespace Mivalix.Runtime
             return true;
         }
 
-        private bool CompareParemeterAssemblies(Assembly source, Assembly target, bool checkExact = false)
+        private bool CompareParameterAssemblies(Assembly source, Assembly target, bool checkExact = false)
         {
             // An enum and an int are interchangeable when either side's return type is int. The ||
             // is evaluated as (a && b) || (c && d).
@@ -3950,7 +3950,7 @@ namespace Mivalix.Runtime
                 if ((source.returnAssembly?.fullname == "Global.int" || target.returnAssembly?.fullname == "Global.int"))
                     return true;
             }
-            return CompareParemeterTypes(source?.fullname, target?.fullname, checkExact);
+            return CompareParameterTypes(source?.fullname, target?.fullname, checkExact);
         }
 
         /// <summary>
@@ -3958,7 +3958,7 @@ namespace Mivalix.Runtime
         /// either way, and int widens to float (not the other way). A uniscript type on either side
         /// matches when both sides count as script types.
         /// </summary>
-        private bool CompareParemeterTypes(string source, string target, bool checkExact = false)
+        private bool CompareParameterTypes(string source, string target, bool checkExact = false)
         {
             if (source == target)
                 return true;
@@ -4758,7 +4758,7 @@ namespace Mivalix.Runtime
         /// <summary>
         /// Any token other than ';' is accepted as a name.
         /// </summary>
-        private bool CheckIfKeywordVaildForName(Scope keyword)
+        private bool CheckIfKeywordValidForName(Scope keyword)
         {
             if (keyword.code == ";")
             {
@@ -4784,7 +4784,7 @@ namespace Mivalix.Runtime
             return false;
         }
 
-        private bool CheckIfKeywordVaildForDotName(Scope keyword)
+        private bool CheckIfKeywordValidForDotName(Scope keyword)
         {
             if (keyword.code == ";")
             {
