@@ -157,21 +157,21 @@ namespace Mivalix.CodeEditor
             return null;
         }
 
-        public static void DisplayMethodInfo(System.Reflection.MethodInfo[] myArrayMethodInfo)
+        public static void DisplayMethodInfo(System.Reflection.MethodInfo[] methodInfos)
         {
-            for (int i = 0; i < myArrayMethodInfo.Length; i++)
+            for (int i = 0; i < methodInfos.Length; i++)
             {
-                System.Reflection.MethodInfo Mymethodinfo = (myArrayMethodInfo[i]);
-                System.Reflection.ParameterInfo[] parameters = Mymethodinfo.GetParameters();
-                string TempString = Mymethodinfo.Name + " (";
+                System.Reflection.MethodInfo methodInfo = methodInfos[i];
+                System.Reflection.ParameterInfo[] parameters = methodInfo.GetParameters();
+                string signature = methodInfo.Name + " (";
                 for (int j = 0; j < parameters.Length; j++)
                 {
                     if (j > 0)
-                        TempString += ", ";
-                    TempString += (parameters[j]).ParameterType.Name.Replace("&", "") + " " + (parameters[j]).Name;
+                        signature += ", ";
+                    signature += parameters[j].ParameterType.Name.Replace("&", "") + " " + parameters[j].Name;
                 }
-                TempString += ")";
-                Console.Log(TempString);
+                signature += ")";
+                Console.Log(signature);
             }
         }
 
