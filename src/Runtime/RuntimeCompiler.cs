@@ -176,8 +176,8 @@ namespace Mivalix.Runtime
                         // the assemblies of those scripts are removed.
                         if (changedScriptPaths != null)
                         {
-                            var caSrc = assembly is Class ? ((Class)assembly).script : (assembly is Enum ? ((Enum)assembly).script : null);
-                            if (caSrc == null || !changedScriptPaths.Contains(caSrc.fileName))
+                            var assemblyScript = assembly is Class ? ((Class)assembly).script : (assembly is Enum ? ((Enum)assembly).script : null);
+                            if (assemblyScript == null || !changedScriptPaths.Contains(assemblyScript.fileName))
                             {
                                 continue;
                             }
@@ -658,17 +658,17 @@ namespace Mivalix.Runtime
                             {
                                 if (libraryAssembly.subs != null)
                                 {
-                                    foreach (var subAssembly1 in libraryAssembly.subs)
+                                    foreach (var libraryMethod in libraryAssembly.subs)
                                     {
-                                        if (subAssembly1.subs != null)
+                                        if (libraryMethod.subs != null)
                                         {
-                                            foreach (var subAssembly2 in subAssembly1.subs)
+                                            foreach (var methodParameter in libraryMethod.subs)
                                             {
-                                                var paramAssembly = FindAssemblyIncludingUsings(subAssembly1, subAssembly2.returnAssembly?.name);
+                                                var paramAssembly = FindAssemblyIncludingUsings(libraryMethod, methodParameter.returnAssembly?.name);
 
                                                 if (paramAssembly != null)
                                                 {
-                                                    ((Property)subAssembly2).cls = paramAssembly.addr.c;
+                                                    ((Property)methodParameter).cls = paramAssembly.addr.c;
                                                 }
                                             }
                                         }
@@ -1663,14 +1663,14 @@ namespace Mivalix.Runtime
                 propertyOrder++;
                 cls.AddSubAssembly(property);
 
-                Property property2 = new Property();
-                property2.name = "null";
-                property2.index = section.scopes[1].start;
-                property2.type = "null";
-                property2.cls = -1;
-                property2.addr = new Addr(false, cls.addr.c, propertyOrder, script, section.scopes[1].start, section.scopes[1].end, AssemblyKind.Property);
+                Property nullProperty = new Property();
+                nullProperty.name = "null";
+                nullProperty.index = section.scopes[1].start;
+                nullProperty.type = "null";
+                nullProperty.cls = -1;
+                nullProperty.addr = new Addr(false, cls.addr.c, propertyOrder, script, section.scopes[1].start, section.scopes[1].end, AssemblyKind.Property);
                 propertyOrder++;
-                cls.AddSubAssembly(property2);
+                cls.AddSubAssembly(nullProperty);
 
                 // Saves the field count so method locals can later start after the fields.
                 cls.cache = propertyOrder;
@@ -3031,15 +3031,15 @@ namespace Mivalix.Runtime
                                     op.AddAttribute<Int>(new AssInt(), scp.start, addr).value = new UniData(result * (isNeg ? -1 : 1));
                                 }
                             }
-                            else if (float.TryParse(scp.code, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float result2))
+                            else if (float.TryParse(scp.code, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float floatResult))
                             {
-                                op.AddAttribute<Float>(new AssFloat(), scp.start, addr).value = new UniData(result2 * (isNeg ? -1 : 1));
+                                op.AddAttribute<Float>(new AssFloat(), scp.start, addr).value = new UniData(floatResult * (isNeg ? -1 : 1));
                             }
-                            else if (!isNeg && bool.TryParse(scp.code, out bool result3))
+                            else if (!isNeg && bool.TryParse(scp.code, out bool boolResult))
                             {
                                 // A sign before a bool is not accepted; "-true" fails with
                                 // "Invalid keyword".
-                                op.AddAttribute<Bool>(new AssBool(), scp.start, addr).value = new UniData(result3);
+                                op.AddAttribute<Bool>(new AssBool(), scp.start, addr).value = new UniData(boolResult);
                             }
                             else
                             if (scp.code != ";")
@@ -3138,13 +3138,13 @@ namespace Mivalix.Runtime
                                 {
                                     context.AddOperation(Operand.Eval).AddAttribute<Int>(new AssInt(), scp.start, addr).value = new UniData(result);
                                 }
-                                else if (float.TryParse(scp.code, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float result2))
+                                else if (float.TryParse(scp.code, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float floatResult))
                                 {
-                                    context.AddOperation(Operand.Eval).AddAttribute<Float>(new AssFloat(), scp.start, addr).value = new UniData(result2);
+                                    context.AddOperation(Operand.Eval).AddAttribute<Float>(new AssFloat(), scp.start, addr).value = new UniData(floatResult);
                                 }
-                                else if (bool.TryParse(scp.code, out bool result3))
+                                else if (bool.TryParse(scp.code, out bool boolResult))
                                 {
-                                    context.AddOperation(Operand.Eval).AddAttribute<Bool>(new AssBool(), scp.start, addr).value = new UniData(result3);
+                                    context.AddOperation(Operand.Eval).AddAttribute<Bool>(new AssBool(), scp.start, addr).value = new UniData(boolResult);
                                 }
                                 else 
                                 if (scp.code == ".")
@@ -3205,9 +3205,9 @@ namespace Mivalix.Runtime
                                             {
                                                 addr = new Addr(false, matcherMethod.addr.c, matcherMethod.addr.o, script, section.scopes[i + 1].start, section.scopes[i + 1].end, matcherMethod.kind);
                                                 op = op.AddAttribute<Context>(null, section.scopes[i + 1].start).AddOperation(Operand.Eval);
-                                                var annm = op.AddAttribute<Mthd>(matcherMethod, section.scopes[i + 1].start, addr);
-                                                annm.value = new UniData(type);
-                                                annm.assembly = matcherMethod;
+                                                var methodAtt = op.AddAttribute<Mthd>(matcherMethod, section.scopes[i + 1].start, addr);
+                                                methodAtt.value = new UniData(type);
+                                                methodAtt.assembly = matcherMethod;
                                                 op.AddAttribute<Context>(null, section.scopes[i + 1].start).cmd = CommandType.Parameter;
                                             }
                                         }
@@ -3234,8 +3234,8 @@ namespace Mivalix.Runtime
                                                 {
                                                     addr = new Addr(false, matcherMethod.addr.c, matcherMethod.addr.o, script, section.scopes[i + 1].start, section.scopes[i + 1].end, matcherMethod.kind);
                                                     op = op.AddAttribute<Context>(null, section.scopes[i + 1].start).AddOperation(Operand.Eval);
-                                                    var annm = op.AddAttribute<Mthd>(matcherMethod, section.scopes[i + 1].start, addr);
-                                                    annm.value = new UniData(type);
+                                                    var methodAtt = op.AddAttribute<Mthd>(matcherMethod, section.scopes[i + 1].start, addr);
+                                                    methodAtt.value = new UniData(type);
 
                                                     var def = op.AddAttribute<Context>(null, section.scopes[i + 1].start);
                                                     def.cmd = CommandType.Parameter;
@@ -3278,7 +3278,7 @@ namespace Mivalix.Runtime
 
                                                     paramSignature.Clear();
 
-                                                    annm.assembly = matcherMethod;
+                                                    methodAtt.assembly = matcherMethod;
 
                                                     if (!CheckMethodEventCallingParameters(script, matcherMethod, section, i, def, silent, true))
                                                     {
@@ -3382,8 +3382,7 @@ namespace Mivalix.Runtime
                                                         method.value = new UniData(name);
                                                         var def = op.AddAttribute<Context>(null, scp.start);
                                                         def.cmd = CommandType.Parameter;
-                                                        var success2 = SplitParametersAndCreateContext(script, section, i, def, silent, false);
-                                                        if (!success2)
+                                                        if (!SplitParametersAndCreateContext(script, section, i, def, silent, false))
                                                         {
                                                             return false;
                                                         }
@@ -3455,9 +3454,9 @@ namespace Mivalix.Runtime
 
                                                             if (operandIndex > -1)
                                                             {
-                                                                var op2 = (Operand)operandIndex;
+                                                                var handlerOperand = (Operand)operandIndex;
 
-                                                                if (op2 == Operand.PlusEqual || op2 == Operand.MinusEqual)
+                                                                if (handlerOperand == Operand.PlusEqual || handlerOperand == Operand.MinusEqual)
                                                                 {
                                                                     if (section.scopes[i + 1].sections[0].scopes.Count == 1)
                                                                     {
@@ -3478,10 +3477,7 @@ namespace Mivalix.Runtime
                                                                         return false;
                                                                     }
 
-                                                                    var signature1 = method.signature;
-                                                                    var signature2 = target.signature;
-
-                                                                    if (signature1 != signature2)
+                                                                    if (method.signature != target.signature)
                                                                     {
                                                                         LogParseError(silent, script, "Method signature does not match with event signature", section.scopes[i + 1].sections[0].scopes[0].start, section.scopes[i + 1].sections[0].scopes[0].end);
                                                                         return false;
@@ -3493,7 +3489,7 @@ namespace Mivalix.Runtime
                                                                     // AddHandler or RemoveHandler op.
                                                                     context.RemoveLastOp();
 
-                                                                    if (op2 == Operand.PlusEqual)
+                                                                    if (handlerOperand == Operand.PlusEqual)
                                                                     {
                                                                         op = context.AddOperation(Operand.AddHandler);
                                                                         var addrA = new Addr(false, target.addr.c, target.addr.o, script, scp.start + 1, scp.end, target.kind);
@@ -3501,7 +3497,7 @@ namespace Mivalix.Runtime
                                                                         var addrB = new Addr(false, method.addr.c, method.addr.o, script, section.scopes[i + 1].sections[0].scopes[0].start, section.scopes[i + 1].sections[0].scopes[0].end, method.kind);
                                                                         op.AddAttribute<Mthd>(method, method.index, addrB).value = new UniData(method.name);
                                                                     }
-                                                                    if (op2 == Operand.MinusEqual)
+                                                                    if (handlerOperand == Operand.MinusEqual)
                                                                     {
                                                                         op = context.AddOperation(Operand.RemoveHandler);
                                                                         var addrA = new Addr(false, target.addr.c, target.addr.o, script, scp.start + 1, scp.end, target.kind);
@@ -3534,11 +3530,9 @@ namespace Mivalix.Runtime
                                                             var addrA = new Addr(false, target.addr.c, target.addr.o, script, scp.start, scp.end, target.kind);
                                                             op.AddAttribute<Evnt>(target, scp.start, addrA);
 
-                                                            var addrC = op.AddAttribute<Context>(null, scp.start);
-                                                            addrC.cmd = CommandType.Parameter;
-                                                            var success2 = CheckMethodEventCallingParameters(script, target, section, i, addrC, silent);
-
-                                                            if (!success2)
+                                                            var parameterContext = op.AddAttribute<Context>(null, scp.start);
+                                                            parameterContext.cmd = CommandType.Parameter;
+                                                            if (!CheckMethodEventCallingParameters(script, target, section, i, parameterContext, silent))
                                                             {
                                                                 return false;
                                                             }
@@ -3556,26 +3550,26 @@ namespace Mivalix.Runtime
                                     }
                                     else
                                     {
-                                        var name1 = scp.code;
+                                        var identifier = scp.code;
 
-                                        var property = context.GetProperty(name1, true);
+                                        var property = context.GetProperty(identifier, true);
                                         if (property != null)
                                         {
                                             var op = context.AddOperation(Operand.Eval);
                                             addr = new Addr(false, property.addr.c, property.addr.o, script, scp.start, scp.end, property.kind);
-                                            op.AddAttribute<Prop>(property, scp.start, addr).value = new UniData(name1);
+                                            op.AddAttribute<Prop>(property, scp.start, addr).value = new UniData(identifier);
                                         }
                                         else
                                         {
                                             // A leading '#' asks for the backing member. Without
                                             // it, a method missing under the plain name is looked
                                             // up as "#name".
-                                            var fieldAssignment = name1[0] == '#';
-                                            var method = context.method.GetMethod(name1);
+                                            var fieldAssignment = identifier[0] == '#';
+                                            var method = context.method.GetMethod(identifier);
 
                                             if (method == null && !fieldAssignment)
                                             {
-                                                method = context.method.GetMethod("#" + name1);
+                                                method = context.method.GetMethod("#" + identifier);
                                             }
 
                                             if (method != null)
@@ -3595,8 +3589,8 @@ namespace Mivalix.Runtime
                                                     var op = context.AddOperation(Operand.Eval);
                                                     addr = new Addr(false, method.addr.c, method.addr.o, script, scp.start, scp.end, method.kind);
                                                     addr.n = fieldAssignment;
-                                                    var annm = op.AddAttribute<Mthd>(method, scp.start, addr);
-                                                    annm.value = new UniData(name1);
+                                                    var methodAtt = op.AddAttribute<Mthd>(method, scp.start, addr);
+                                                    methodAtt.value = new UniData(identifier);
                                                     var def = op.AddAttribute<Context>(null, scp.start);
                                                     def.cmd = CommandType.Parameter;
 
@@ -3645,11 +3639,10 @@ namespace Mivalix.Runtime
                                                             return false;
                                                         }
 
-                                                        var method2 = (Method)matcherMethod;
-                                                        addr = new Addr(method2.addr.l, method2.addr.c, method2.addr.o, script, scp.start, scp.end, method2.kind);
+                                                        addr = new Addr(matcherMethod.addr.l, matcherMethod.addr.c, matcherMethod.addr.o, script, scp.start, scp.end, matcherMethod.kind);
                                                         addr.n = fieldAssignment;
-                                                        annm.addr = addr;
-                                                        annm.assembly = matcherMethod;
+                                                        methodAtt.addr = addr;
+                                                        methodAtt.assembly = matcherMethod;
 
                                                         if (!CheckMethodEventCallingParameters(script, matcherMethod, section, i, def, silent, true))
                                                         {
@@ -3661,7 +3654,7 @@ namespace Mivalix.Runtime
                                             }
                                             else
                                             {
-                                                var evnt = context.method.GetEvent(name1);
+                                                var evnt = context.method.GetEvent(identifier);
 
                                                 if (evnt != null)
                                                 {
@@ -3673,7 +3666,7 @@ namespace Mivalix.Runtime
 
                                                     var op = context.AddOperation(Operand.Eval);
                                                     addr = new Addr(false, evnt.addr.c, evnt.addr.o, script, scp.start, scp.end, evnt.kind);
-                                                    op.AddAttribute<Evnt>(evnt, scp.start, addr).value = new UniData(name1);
+                                                    op.AddAttribute<Evnt>(evnt, scp.start, addr).value = new UniData(identifier);
                                                     var def = op.AddAttribute<Context>(null, scp.start);
                                                     def.cmd = CommandType.Parameter;
                                                     if (!CheckMethodEventCallingParameters(script, evnt, section, i, def, silent))
@@ -3685,26 +3678,26 @@ namespace Mivalix.Runtime
                                                 }
                                                 else
                                                 {
-                                                    var lib = context.method.GetLibrary(compileAssembly, name1);
+                                                    var lib = context.method.GetLibrary(compileAssembly, identifier);
 
                                                     if (lib != null)
                                                     {
                                                         var op = context.AddOperation(Operand.Eval);
                                                         addr = new Addr(true, lib.addr.c, lib.addr.o, script, scp.start, scp.end, lib.kind);
-                                                        op.AddAttribute<Lib>(lib, scp.start, addr).value = new UniData(name1);
+                                                        op.AddAttribute<Lib>(lib, scp.start, addr).value = new UniData(identifier);
                                                     }
                                                     else
                                                     {
-                                                        var enum_ = context.method.GetEnum(compileAssembly, name1);
+                                                        var enum_ = context.method.GetEnum(compileAssembly, identifier);
                                                         if (enum_ != null)
                                                         {
                                                             var op = context.AddOperation(Operand.Eval);
                                                             addr = new Addr(false, enum_.addr.c, enum_.addr.o, script, scp.start, scp.end, enum_.kind);
-                                                            op.AddAttribute<Enm>(enum_, scp.start, addr).value = new UniData(name1);
+                                                            op.AddAttribute<Enm>(enum_, scp.start, addr).value = new UniData(identifier);
                                                         }
                                                         else
                                                         {
-                                                            var assembly = FindAssemblyIncludingUsings(context.method, name1);
+                                                            var assembly = FindAssemblyIncludingUsings(context.method, identifier);
                                                             if (assembly != null)
                                                             {
                                                                 // A type name followed by something that is neither an
@@ -3718,7 +3711,7 @@ namespace Mivalix.Runtime
                                                                         Array.FindIndex(operands, obj => obj == nextScope.code) == -1)
                                                                     {
                                                                         LogParseError(silent, script,
-                                                                            $"'{name1}' is a type name and cannot be used as a value here. " +
+                                                                            $"'{identifier}' is a type name and cannot be used as a value here. " +
                                                                             $"Pass the value directly (did you mean '{nextScope.code}'?)",
                                                                             scp.start, nextScope.end);
                                                                         return false;
@@ -3727,7 +3720,7 @@ namespace Mivalix.Runtime
 
                                                                 var op = context.AddOperation(Operand.Eval);
                                                                 addr = new Addr(false, assembly.addr.c, assembly.addr.o, script, scp.start, scp.end, assembly.kind);
-                                                                op.AddAttribute<Cls>(assembly, scp.start, addr).value = new UniData(name1);
+                                                                op.AddAttribute<Cls>(assembly, scp.start, addr).value = new UniData(identifier);
                                                             }
                                                             else
                                                             {
@@ -4469,30 +4462,30 @@ namespace Mivalix.Runtime
 
                     if (!hasDefaultElement)
                     {
-                        Context context1 = switchContext.AddOperation(Operand.Compare).AddAttribute<Context>(null, element.scopes[1].start);
-                        var prop1 = context1.AddOperation(Operand.Eval);
+                        Context caseCompare = switchContext.AddOperation(Operand.Compare).AddAttribute<Context>(null, element.scopes[1].start);
+                        var switchValueOp = caseCompare.AddOperation(Operand.Eval);
                         addr = new Addr(false, prop.addr.c, prop.addr.o, script, section.scopes[1].start, section.scopes[1].end, prop.kind);
-                        prop1.AddAttribute<Prop>(prop, element.scopes[1].start, addr);
-                        context1.AddOperation(Operand.EqualEqual);
-                        Context context2 = context1.AddOperation(Operand.Eval).AddAttribute<Context>(null, element.scopes[1].start);
-                        context2.cmd = CommandType.Eval;
+                        switchValueOp.AddAttribute<Prop>(prop, element.scopes[1].start, addr);
+                        caseCompare.AddOperation(Operand.EqualEqual);
+                        Context caseValue = caseCompare.AddOperation(Operand.Eval).AddAttribute<Context>(null, element.scopes[1].start);
+                        caseValue.cmd = CommandType.Eval;
 
-                        if (!GenerateExecutionCode(script, section.scopes[2], context2, silent, element, 1, element.scopes.Count - 1))
+                        if (!GenerateExecutionCode(script, section.scopes[2], caseValue, silent, element, 1, element.scopes.Count - 1))
                         {
                             return false;
                         }
 
-                        if(!DetermineExactContextType(script, context2, silent))
+                        if(!DetermineExactContextType(script, caseValue, silent))
                         {
                             return false;
                         }
 
                         // Case values must have the same value type as the switch expression.
-                        if (context2.opList != null)
+                        if (caseValue.opList != null)
                         {
-                            if (context2.attType != dataType)
+                            if (caseValue.attType != dataType)
                             {
-                                LogParseError(silent, script, "Case element type does not match with the switch element type", context2.index, context2.index);
+                                LogParseError(silent, script, "Case element type does not match with the switch element type", caseValue.index, caseValue.index);
                                 return false;
                             }
                         }
