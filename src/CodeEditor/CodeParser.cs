@@ -204,9 +204,8 @@ namespace Mivalix.CodeEditor
             }
 
             (Block blocks, int unclosedbraces) = DivideByBrackets(code, -1, code.Length, 0, 0);
-            Block blocks2 = blocks;
 
-            return ConvertBlocksToAssembly(script, code, blocks2);
+            return ConvertBlocksToAssembly(script, code, blocks);
         }
 
         /// <summary>
