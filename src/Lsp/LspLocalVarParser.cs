@@ -429,9 +429,9 @@ namespace Mivalix.Lsp
                 // part is skipped and the type ends at the identifier.
                 if (closeAngle > 0) j = closeAngle + 1;
             }
-            int afterWs2 = SkipWs(s, j, end);
-            if (afterWs2 + 1 < end && s[afterWs2] == '[' && s[afterWs2 + 1] == ']')
-                j = afterWs2 + 2;
+            int bracketStart = SkipWs(s, j, end);
+            if (bracketStart + 1 < end && s[bracketStart] == '[' && s[bracketStart + 1] == ']')
+                j = bracketStart + 2;
             return j;
         }
 

@@ -81,16 +81,16 @@ namespace Mivalix.Lsp.Providers
                     string pname = paramNames[k];
                     if (string.IsNullOrEmpty(pname)) continue;
                     var (aStart, aEndRaw) = argRanges[k];
-                    int aStart2 = aStart;
-                    while (aStart2 < aEndRaw && char.IsWhiteSpace(code[aStart2])) aStart2++;
-                    int aEnd2 = aEndRaw;
-                    while (aEnd2 > aStart2 && char.IsWhiteSpace(code[aEnd2 - 1])) aEnd2--;
-                    if (aEnd2 <= aStart2) continue;
+                    int argStart = aStart;
+                    while (argStart < aEndRaw && char.IsWhiteSpace(code[argStart])) argStart++;
+                    int argEnd = aEndRaw;
+                    while (argEnd > argStart && char.IsWhiteSpace(code[argEnd - 1])) argEnd--;
+                    if (argEnd <= argStart) continue;
 
-                    string argText = code.Substring(aStart2, aEnd2 - aStart2);
+                    string argText = code.Substring(argStart, argEnd - argStart);
                     if (ShouldSuppress(argText, pname)) continue;
 
-                    lineIndex.OffsetToPosition(aStart2, out int lh, out int ch);
+                    lineIndex.OffsetToPosition(argStart, out int lh, out int ch);
                     var hint = new JObject
                     {
                         ["position"] = LspProtocol.Position(lh, ch),

@@ -293,9 +293,9 @@ namespace Mivalix.Lsp.Providers
             var fnEnv = enclosing as Function;
             if (fnEnv?.parameters != null)
             {
-                foreach (var p2 in fnEnv.parameters)
-                    if (p2.name == recv)
-                        return index.FindTopLevelByName(p2.type);
+                foreach (var parameter in fnEnv.parameters)
+                    if (parameter.name == recv)
+                        return index.FindTopLevelByName(parameter.type);
             }
             // When nothing matches, the receiver text is treated as a top-level name, which covers
             // `ClassName.Method(`.
