@@ -15,9 +15,7 @@ namespace Mivalix.Assemblies{
             stringBuilder.Append("<color=white><b>");
             stringBuilder.Append(name);
             stringBuilder.Append("</b></color>");
-            string result = stringBuilder.ToString();
-            stringBuilder.Clear();
-            return result;
+            return stringBuilder.ToString();
         }
     }
     public class Class : AssemblyItem{
@@ -61,9 +59,7 @@ namespace Mivalix.Assemblies{
             stringBuilder.Append("<color=white><b>");
             stringBuilder.Append(name);
             stringBuilder.Append("</b></color>");
-            string result = stringBuilder.ToString();
-            stringBuilder.Clear();
-            return result;
+            return stringBuilder.ToString();
         }
     }
 }

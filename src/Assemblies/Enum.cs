@@ -38,9 +38,7 @@ namespace Mivalix.Assemblies{
             stringBuilder.Append("<color=white><b>");
             stringBuilder.Append(name);
             stringBuilder.Append("</b></color>");
-            string result = stringBuilder.ToString();
-            stringBuilder.Clear();
-            return result;
+            return stringBuilder.ToString();
         }
     }
     public class Property : AssemblyItem{
@@ -83,9 +81,7 @@ namespace Mivalix.Assemblies{
                 stringBuilder.Append(" = ");
                 stringBuilder.Append(value);
             }
-            string result = stringBuilder.ToString();
-            stringBuilder.Clear();
-            return result;
+            return stringBuilder.ToString();
         }
     }
     public class Parameter{
@@ -105,9 +101,7 @@ namespace Mivalix.Assemblies{
             stringBuilder.Append("<color=white><b>");
             stringBuilder.Append(name);
             stringBuilder.Append("</b></color>");
-            string result = stringBuilder.ToString();
-            stringBuilder.Clear();
-            return result;
+            return stringBuilder.ToString();
         }
     }
     public class EnumItem : AssemblyItem{
@@ -121,9 +115,7 @@ namespace Mivalix.Assemblies{
             stringBuilder.Append("<color=white><b>");
             stringBuilder.Append(name);
             stringBuilder.Append("</b></color>");
-            string result = stringBuilder.ToString();
-            stringBuilder.Clear();
-            return result;
+            return stringBuilder.ToString();
         }
     }
     public class Function : AssemblyItem{
@@ -177,9 +169,7 @@ namespace Mivalix.Assemblies{
                 stringBuilder.Append(parameters[i].name);
             }
             stringBuilder.Append(")");
-            string result = stringBuilder.ToString();
-            stringBuilder.Clear();
-            return result;
+            return stringBuilder.ToString();
         }
     }
     public class Event : AssemblyItem{
@@ -226,9 +216,7 @@ namespace Mivalix.Assemblies{
                 stringBuilder.Append(parameters[i].name);
             }
             stringBuilder.Append(")");
-            string result = stringBuilder.ToString();
-            stringBuilder.Clear();
-            return result;
+            return stringBuilder.ToString();
         }
     }
 }
