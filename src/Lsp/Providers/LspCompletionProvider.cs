@@ -165,10 +165,10 @@ namespace Mivalix.Lsp.Providers
             }
 
             // 1) Local variables / parameters in the enclosing function.
-            var enclosingFn = index.GetNamespaces(uri);
-            var importedNs = BuildImportedSet(enclosingFn?.usings);
+            var fileNamespace = index.GetNamespaces(uri);
+            var importedNs = BuildImportedSet(fileNamespace?.usings);
             var currentNs  = StripGlobalPrefix(GetFileNamespace(index, uri));
-            var usingsList = enclosingFn?.usings ?? new List<Using>();
+            var usingsList = fileNamespace?.usings ?? new List<Using>();
 
             // Members and locals are only offered when the cursor is inside a class. At file level
             // the list starts with workspace types.

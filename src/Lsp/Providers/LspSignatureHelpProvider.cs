@@ -290,10 +290,10 @@ namespace Mivalix.Lsp.Providers
                     return index.FindTopLevelByName(fn.type);
             }
 
-            var fnEnv = enclosing as Function;
-            if (fnEnv?.parameters != null)
+            var enclosingFunction = enclosing as Function;
+            if (enclosingFunction?.parameters != null)
             {
-                foreach (var parameter in fnEnv.parameters)
+                foreach (var parameter in enclosingFunction.parameters)
                     if (parameter.name == recv)
                         return index.FindTopLevelByName(parameter.type);
             }
